@@ -146,7 +146,7 @@ namespace Disguise
             s_content = content;
             s_rowWidth = rowWidth;
             float catalogStart = Time.realtimeSinceStartup;
-            List<string> names = PrefabCatalog.Names();
+            List<string> names = PrefabCatalog.Names(null, null);
             for (int i = 0; i < names.Count; i++)
             {
                 string name = names[i];
