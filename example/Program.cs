@@ -18,16 +18,17 @@ namespace Example
             ValheimHost.EnterWorld("Vigdis");
             PlayerLoop.Run(0.5f);
             ShowConsole();
-            System.Console.WriteLine("Ready: type a console command (disguise help), tab <text>, wait <seconds> or quit.");
+            System.Console.WriteLine("Ready: type a console command (disguise help), tab <text>, peer, wait <seconds> or quit.");
 
             string line;
             while ((line = System.Console.ReadLine()) != null)
             {
-                line = line.Trim();
-                if (line.Length == 0)
+                // Only the line's end is cut: "tab disguise " completes after the space.
+                line = line.TrimStart().TrimEnd('\r', '\n');
+                if (line.Trim().Length == 0)
                     continue;
                 System.Console.WriteLine("> " + line);
-                if (line == "quit")
+                if (line.Trim() == "quit")
                     break;
                 Run(line);
                 ShowConsole();
@@ -46,11 +47,18 @@ namespace Example
                     System.Console.WriteLine("  " + string.Join("  ", ValheimHost.Terminal.TabOptions(text)));
                     PlayerLoop.Run(0.5f);
                     break;
+                case "peer":
+                    System.Console.Write(ValheimHost.PeerGame.Describe());
+                    break;
                 case "wait":
                     PlayerLoop.Run(float.Parse(words[1], CultureInfo.InvariantCulture));
                     break;
+                case "screen":
+                    System.Console.Write(Ui.Describe());
+                    break;
                 default:
-                    ValheimHost.Terminal.TryRunCommand(line);
+                    if (!Ui.Handle(line))
+                        ValheimHost.Terminal.TryRunCommand(line);
                     PlayerLoop.Run(0.5f);
                     break;
             }

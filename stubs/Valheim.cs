@@ -198,6 +198,8 @@ public class ZDO
     /// <summary>The rotation as Euler angles.</summary>
     private Vector3 m_rotation;
     private uint m_dataRevision;
+    /// <summary>The zone the ZDO is filed under, kept by SetPosition.</summary>
+    private Vector2Int m_sector;
     public bool m_persistent = true;
     public long m_owner;
 
@@ -225,8 +227,11 @@ public class ZDO
         if (m_position == pos)
             return;
         m_position = pos;
+        m_sector = ZoneSystem.GetZone(pos);
         IncreaseDataRevision();
     }
+
+    public Vector2Int GetSector() => m_sector;
 
     public Quaternion GetRotation() => Quaternion.Euler(m_rotation);
 
@@ -381,6 +386,7 @@ public class ZDO
     public void Load(ZPackage pkg, int version)
     {
         m_position = pkg.ReadVector3();
+        m_sector = ZoneSystem.GetZone(m_position);
         ReadData(pkg);
     }
 }
@@ -429,7 +435,7 @@ public class ZDOMan
     {
         foreach (ZDO zdo in m_objectsByID.Values)
         {
-            Vector2Int zone = ZoneSystem.GetZone(zdo.GetPosition());
+            Vector2Int zone = zdo.GetSector();
             if (Math.Abs(zone.x - sector.x) <= area && Math.Abs(zone.y - sector.y) <= area)
                 sectorObjects.Add(zdo);
         }
@@ -455,6 +461,7 @@ public class ZDOMan
             if (peer.m_sentRevisions.TryGetValue(zdo.m_uid, out uint revision) && revision == zdo.DataRevision)
                 continue;
             var pkg = new ZPackage();
+            pkg.Write(PeerGame.ZdoTag);
             pkg.Write(zdo.m_uid);
             pkg.Write(zdo.GetPosition());
             zdo.Serialize(pkg);
@@ -463,6 +470,17 @@ public class ZDOMan
             sent = true;
         }
         return sent;
+    }
+
+    /// <summary>A ZDO a peer sent: its position, then its data read into the server's copy.</summary>
+    public void ReceiveZDO(byte[] data)
+    {
+        var pkg = new ZPackage(data);
+        ZDOID uid = pkg.ReadZDOID();
+        Vector3 position = pkg.ReadVector3();
+        ZDO zdo = GetZDO(uid) ?? CreateNewZDO(uid, position, 0, uid.UserID);
+        zdo.SetPosition(position);
+        zdo.Deserialize(pkg);
     }
 
     /// <summary>The world file: every persistent ZDO, written from the save's snapshot of ints.</summary>
@@ -506,6 +524,8 @@ public class ZNetPeer
     public Action<byte[]> m_onReceive;
     /// <summary>What the other game does with an RPC it receives; set by the host.</summary>
     public Action<ZDO, string, object[]> m_onRpc;
+    /// <summary>What the other game does on each player-list round; set by the host.</summary>
+    public Action m_onUpdate;
 
     public void Receive(byte[] data) => m_onReceive?.Invoke(data);
 }
@@ -557,8 +577,10 @@ public class ZNet : MonoBehaviour
         foreach (ZNetPeer peer in m_peers)
         {
             var pkg = new ZPackage();
+            pkg.Write(PeerGame.PlayerListTag);
             WritePlayerInfo(m_players, pkg);
             peer.Receive(pkg.GetArray());
+            peer.m_onUpdate?.Invoke();
         }
     }
 
@@ -577,7 +599,6 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void WritePlayerInfo(List<PlayerInfo> players, ZPackage pkg)
     {
-        pkg.Write(-1);
         pkg.Write(players.Count);
         foreach (PlayerInfo info in players)
         {

@@ -15,6 +15,9 @@ public class Character : MonoBehaviour
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo != null && zdo.GetFloat(ZDOVars.s_health, -1f) < 0f)
+            zdo.Set(ZDOVars.s_health, m_health);
     }
 }
 

@@ -20,6 +20,7 @@ public class Game : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        new Terminal.ConsoleCommand("save", "force saving of world", _ => SaveWorld());
     }
 
     private void OnDestroy()
@@ -28,9 +29,14 @@ public class Game : MonoBehaviour
             instance = null;
     }
 
-    public Player SpawnPlayer(Vector3 spawnPoint)
+    /// <summary>The player spawns into the body the world kept for that player, or a new one.</summary>
+    public Player SpawnPlayer(Vector3 spawnPoint, long playerID)
     {
-        GameObject go = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
+        ZDO body = ZDOMan.instance.Objects.FirstOrDefault(z => z.GetLong(ZDOVars.s_playerID) == playerID);
+        ZNetView.m_useInitZDO = body != null;
+        ZNetView.m_initZDO = body;
+        GameObject go = Instantiate(m_playerPrefab, body != null ? body.GetPosition() : spawnPoint, Quaternion.identity);
+        ZNetView.m_useInitZDO = false;
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
         player.OnSpawned(false);

@@ -21,6 +21,7 @@ public static class ValheimHost
     public static Terminal Terminal { get; private set; }
     public static GameObject Plugin { get; private set; }
     public static ZNetPeer Peer { get; private set; }
+    public static PeerGame PeerGame { get; private set; }
 
     public static GameObject Content(string name) => s_content[name];
 
@@ -72,7 +73,9 @@ public static class ValheimHost
         Peer.m_characterID = peerBody.m_uid;
         ZNet.instance.AddPeer(Peer);
 
-        Player player = Game.instance.SpawnPlayer(Vector3.zero);
+        PeerGame = new PeerGame(Peer);
+        Peer.m_onUpdate = PeerGame.SendBody;
+        Player player = Game.instance.SpawnPlayer(Vector3.zero, HostSession);
         player.m_name = playerName;
         ZDO zdo = player.m_nview.GetZDO();
         zdo.Set(ZDOVars.s_playerID, HostSession);
