@@ -3,6 +3,7 @@
 // reads one input a line; after each line the game runs for half a second.
 using System;
 using System.Globalization;
+using System.Linq;
 using UnityEngine;
 
 namespace Example
@@ -47,6 +48,26 @@ namespace Example
                     System.Console.WriteLine("  " + string.Join("  ", ValheimHost.Terminal.TabOptions(text)));
                     PlayerLoop.Run(0.5f);
                     break;
+                case "press":
+                    KeyCode[] keys = words.Skip(1).Select(Key).ToArray();
+                    foreach (KeyCode key in keys)
+                        Input.Press(key);
+                    PlayerLoop.Frame();
+                    foreach (KeyCode key in keys)
+                        Input.Release(key);
+                    PlayerLoop.Run(0.5f);
+                    break;
+                case "hold":
+                    Input.Press(Key(words[1]));
+                    PlayerLoop.Run(float.Parse(words[2], CultureInfo.InvariantCulture));
+                    Input.Release(Key(words[1]));
+                    PlayerLoop.Run(0.5f);
+                    break;
+                case "scroll":
+                    Input.mouseScrollDelta = new Vector2(0f, float.Parse(words[1], CultureInfo.InvariantCulture));
+                    PlayerLoop.Frame();
+                    PlayerLoop.Run(0.5f);
+                    break;
                 case "peer":
                     System.Console.Write(ValheimHost.PeerGame.Describe());
                     break;
@@ -63,6 +84,8 @@ namespace Example
                     break;
             }
         }
+
+        private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 
         /// <summary>The console lines written since the last look.</summary>
         private static void ShowConsole()

@@ -107,7 +107,7 @@ namespace UnityEngine
             var found = new List<T>();
             foreach (GameObject go in GameObject.s_all.ToArray())
             {
-                if (!go.activeInHierarchy)
+                if (!go.activeInHierarchy || go.IsAsset)
                     continue;
                 if (typeof(GameObject) == typeof(T))
                     found.Add(go as T);
@@ -211,7 +211,11 @@ namespace UnityEngine
         internal static readonly List<GameObject> s_all = new List<GameObject>();
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_activeSelf = true;
+        /// <summary>A prefab: it lives outside the scene, so it never wakes, updates or is found.</summary>
+        internal bool m_asset;
         private Transform m_transform;
+
+        internal bool IsAsset => m_asset || (m_transform.m_parent != null && m_transform.m_parent.gameObject.IsAsset);
 
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -543,7 +547,7 @@ namespace UnityEngine
 
         internal static void Wake(Component component)
         {
-            if (!component || !component.gameObject.activeInHierarchy)
+            if (!component || !component.gameObject.activeInHierarchy || component.gameObject.IsAsset)
                 return;
             if (!component.m_awoken)
             {
@@ -577,7 +581,7 @@ namespace UnityEngine
         {
             var list = new List<MonoBehaviour>();
             foreach (GameObject go in GameObject.s_all.ToArray())
-                if (go.activeInHierarchy)
+                if (go.activeInHierarchy && !go.IsAsset)
                     foreach (Component c in go.m_components)
                         if (c is MonoBehaviour mb && mb.enabled && mb.m_enabledCalled)
                             list.Add(mb);

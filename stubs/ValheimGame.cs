@@ -157,6 +157,36 @@ public class Menu : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        BuildMenu();
+    }
+
+    /// <summary>
+    /// The hidden root with its column of lines, each a Button with a child Text; Settings is
+    /// m_settingsButton, and keyboard navigation runs down the column.
+    /// </summary>
+    private void BuildMenu()
+    {
+        m_root = new GameObject("Menu", typeof(RectTransform), typeof(VerticalLayoutGroup));
+        m_root.transform.SetParent(transform, false);
+        m_root.SetActive(false);
+        Button above = null;
+        foreach (string line in new[] { "Continue", "Settings", "Logout" })
+        {
+            var button = new GameObject(line, typeof(RectTransform), typeof(Image), typeof(Button));
+            button.transform.SetParent(m_root.transform, false);
+            var label = new GameObject("Text", typeof(RectTransform), typeof(Text));
+            label.transform.SetParent(button.transform, false);
+            label.GetComponent<Text>().text = line;
+            Button made = button.GetComponent<Button>();
+            made.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = above };
+            if (above != null)
+                above.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = above.navigation.selectOnUp, selectOnDown = made };
+            if (line == "Continue")
+                made.onClick.AddListener(Hide);
+            if (line == "Settings")
+                m_settingsButton = made;
+            above = made;
+        }
     }
 
     public bool IsVisible() => m_root != null && m_root.activeSelf;

@@ -124,7 +124,10 @@ public class PeerGame
         foreach (var pair in m_zdos)
         {
             Seen z = pair.Value;
-            string trail = z.m_received.Count > 1 ? $", received {string.Join(" ", z.m_received.Select(Show))}" : string.Empty;
+            List<string> got = z.m_received.Select(Show).ToList();
+            if (got.Count > 5)
+                got = got.Take(2).Append($"... ({got.Count - 4} more) ...").Concat(got.Skip(got.Count - 2)).ToList();
+            string trail = got.Count > 1 ? $", received {string.Join(" ", got)}" : string.Empty;
             text.Append($"  {pair.Key} {Name(z.m_prefab)} at {Show(z.m_position)} rot {Show(z.m_rotation)} level {z.Level} " +
                         $"health {z.Health:0.#} tamed {(z.Tamed ? "yes" : "no")}{trail}\n");
             text.Append($"    items: right {Name(z.Item(ZDOVars.s_rightItem))}, left {Name(z.Item(ZDOVars.s_leftItem))}, " +

@@ -14,24 +14,21 @@ public static class ValheimHost
     public const long PeerSession = 2L;
     public static readonly Vector3 PeerSpawn = new Vector3(6f, 0f, 4f);
 
-    /// <summary>The inactive root the prefabs live under, so they never wake.</summary>
-    private static GameObject s_prefabRoot;
     private static readonly Dictionary<string, GameObject> s_content = new Dictionary<string, GameObject>();
 
     public static Terminal Terminal { get; private set; }
     public static GameObject Plugin { get; private set; }
     public static ZNetPeer Peer { get; private set; }
     public static PeerGame PeerGame { get; private set; }
+    public static GameCamera Camera { get; private set; }
 
     public static GameObject Content(string name) => s_content[name];
 
     /// <summary>The engine and the game's managers, before any world is entered.</summary>
     public static void Boot()
     {
-        if (s_prefabRoot != null)
+        if (s_content.Count > 0)
             return;
-        s_prefabRoot = new GameObject("_Prefabs");
-        s_prefabRoot.SetActive(false);
         BuildContent();
         new ZDOMan(HostSession);
         HeightmapBuilder.instance = new HeightmapBuilder();
@@ -50,7 +47,7 @@ public static class ValheimHost
         managers.AddComponent<ZoneSystem>().m_zonePrefab = Content("_Zone");
         Terminal = managers.AddComponent<Terminal>();
         managers.AddComponent<Menu>();
-        managers.AddComponent<GameCamera>();
+        Camera = managers.AddComponent<GameCamera>();
         managers.SetActive(true);
         UnityEngine.Object.Instantiate(Content("_Zone"), Vector3.zero, Quaternion.identity);
     }
@@ -108,9 +105,10 @@ public static class ValheimHost
 
     private static GameObject Prefab(string name, int layer, params Type[] components)
     {
-        var go = new GameObject(name, components);
-        go.layer = layer;
-        go.transform.SetParent(s_prefabRoot.transform, false);
+        // A prefab is an asset: it never wakes, and its copies do.
+        var go = new GameObject(name) { m_asset = true, layer = layer };
+        foreach (Type component in components)
+            go.AddComponent(component);
         s_content[name] = go;
         return go;
     }
@@ -168,10 +166,13 @@ public static class ValheimHost
         ItemDrop.ItemData.SharedData shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
         shared.m_name = "$item_" + name.ToLowerInvariant();
         shared.m_itemType = type;
+        shared.m_description = shared.m_name + "_description";
         shared.m_attack.m_attackAnimation = attack;
         go.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = go;
         go.GetComponent<BoxCollider>().size = new Vector3(0.4f, 0.2f, 0.4f);
-        Body(go, "model", new Vector3(0.4f, 0.2f, 0.4f), false);
+        // The model a hand holds is the "attach" child, the one a body wears "attach_skin".
+        string model = attack.Length > 0 ? "attach" : type == ItemDrop.ItemData.ItemType.Material ? "model" : "attach_skin";
+        Body(go, model, new Vector3(0.4f, 0.2f, 0.4f), false);
         var sparkle = new GameObject("sparcs", typeof(ParticleSystem), typeof(ParticleSystemRenderer));
         sparkle.transform.SetParent(go.transform, false);
         return go;
@@ -193,7 +194,7 @@ public static class ValheimHost
         player.transform.Find("Visual").gameObject.AddComponent<Cloth>();
 
         Creature<Humanoid>("Greydwarf", 40f, new Vector3(0.8f, 1.4f, 0.6f), "footstep_greydwarf", "attack", "taunt");
-        Creature<Character>("Boar", 10f, new Vector3(0.8f, 0.8f, 1.2f), "footstep_boar", "attack");
+        Creature<Humanoid>("Boar", 10f, new Vector3(0.8f, 0.8f, 1.2f), "footstep_boar", "attack");
         Creature<Humanoid>("ModdedTroll", 600f, new Vector3(2f, 4f, 2f), "footstep_troll", "attack");
 
         GameObject goblin = Creature<Humanoid>("Goblin", 175f, new Vector3(0.8f, 1.5f, 0.6f), "footstep_goblin", "attack_spear", "attack_club", "block");

@@ -52,7 +52,19 @@ namespace Disguise.Tests
             DisguiseConfig.ConfigLogs.Value = false;
             DisguiseConfig.ConfigFavorites.Value = string.Empty;
             DisguiseConfig.ConfigWhoseWeapons.Value = DisguiseConfig.WeaponsCreature;
+            DisguiseConfig.ConfigShowWeapons.Value = true;
+            DisguiseConfig.ConfigShowArmor.Value = true;
+            DisguiseConfig.ConfigShowAsAlly.Value = false;
+            DisguiseConfig.ConfigForceRefresh.Value = true;
+            DisguiseConfig.ConfigHideFromPlayerList.Value = false;
+            DisguiseConfig.ConfigProtectSave.Value = true;
+            FakePosition.Clear();
+            FlightControl.Disable();
+            PoseControl.SetOffset(0f, 0f, 0f);
+            PoseControl.SetRotation(0f, 0f, 0f);
+            Player.m_localPlayer.transform.position = Vector3.zero;
             PlayerLoop.Run(2.5f);
+            Seen?.m_received.Clear();
         }
 
         /// <summary>Types the line into the console; returns the reply lines.</summary>
@@ -67,6 +79,11 @@ namespace Disguise.Tests
         }
 
         internal static ZDO Body => GameAccess.GetLocalPlayerZDO();
+
+        /// <summary>Our body as the other game holds it.</summary>
+        internal static PeerGame.Seen Seen => ValheimHost.PeerGame.Get(Body.m_uid);
+
+        internal static string Name(int hash) => hash == 0 ? "-" : PrefabResolver.PrefabName(hash);
 
         internal static string PrefabOf(ZDO zdo) => PrefabResolver.PrefabName(zdo.GetPrefab());
 
