@@ -75,7 +75,7 @@ namespace Example
                     PlayerLoop.Run(float.Parse(words[1], CultureInfo.InvariantCulture));
                     break;
                 case "screen":
-                    System.Console.Write(Ui.Describe());
+                    System.Console.Write(WorldView.Describe() + Ui.Describe());
                     break;
                 default:
                     if (!Ui.Handle(line))

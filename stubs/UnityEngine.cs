@@ -12,6 +12,18 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
+    /// <summary>The component another needs on its object: Unity refuses to destroy it while that one is there.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class RequireComponent : Attribute
+    {
+        public RequireComponent(Type requiredComponent)
+        {
+            m_Type0 = requiredComponent;
+        }
+
+        public Type m_Type0;
+    }
+
     public enum FindObjectsSortMode { None, InstanceID }
 
     public class Object
@@ -20,7 +32,13 @@ namespace UnityEngine
         private readonly int m_instanceId = s_nextId++;
         internal bool m_destroyed;
 
-        public string name { get; set; } = string.Empty;
+        private string m_name = string.Empty;
+
+        public virtual string name
+        {
+            get => m_name;
+            set => m_name = value;
+        }
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => m_instanceId;
@@ -157,9 +175,9 @@ namespace UnityEngine
             return copy;
         }
 
-        private static void CopyFields(Component from, Component to, Dictionary<object, object> map)
+        private static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
-            for (Type t = from.GetType(); t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            for (Type t = from.GetType(); t != null && t != typeof(Component) && t != typeof(object); t = t.BaseType)
             {
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
@@ -202,6 +220,13 @@ namespace UnityEngine
                     copy[e.Key] = Remap(e.Value, map);
                 return copy;
             }
+            // A serializable class is copied with its object, as Unity serializes it.
+            if (type.IsClass && type.IsDefined(typeof(SerializableAttribute), false) && !(value is string) && !(value is Delegate))
+            {
+                object copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+                CopyFields(value, copy, map);
+                return copy;
+            }
             return value;
         }
     }
@@ -213,6 +238,7 @@ namespace UnityEngine
         internal bool m_activeSelf = true;
         /// <summary>A prefab: it lives outside the scene, so it never wakes, updates or is found.</summary>
         internal bool m_asset;
+        internal bool m_dying;
         private Transform m_transform;
 
         internal bool IsAsset => m_asset || (m_transform.m_parent != null && m_transform.m_parent.gameObject.IsAsset);
@@ -254,7 +280,6 @@ namespace UnityEngine
         {
             var component = (Component)Activator.CreateInstance(type, true);
             component.m_gameObject = this;
-            component.name = name;
             m_components.Add(component);
             return component;
         }
@@ -296,6 +321,7 @@ namespace UnityEngine
         {
             if (m_destroyed)
                 return;
+            m_dying = true;
             foreach (Transform child in m_transform.m_children.ToArray())
                 child.gameObject.DestroyNow();
             if (activeInHierarchy)
@@ -397,6 +423,17 @@ namespace UnityEngine
 
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
+
+        /// <summary>A component's name is its object's.</summary>
+        public override string name
+        {
+            get => m_gameObject != null ? m_gameObject.name : base.name;
+            set
+            {
+                if (m_gameObject != null)
+                    m_gameObject.name = value;
+            }
+        }
         public string tag => m_gameObject.tag;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
@@ -438,6 +475,13 @@ namespace UnityEngine
             if (this is Transform && !m_gameObject.m_destroyed)
             {
                 m_gameObject.DestroyNow();
+                return;
+            }
+            Component needing = m_gameObject.m_dying ? null : m_gameObject.m_components.FirstOrDefault(c => c != this
+                && c.GetType().GetCustomAttributes(typeof(RequireComponent), true).Any(a => ((RequireComponent)a).m_Type0.IsInstanceOfType(this)));
+            if (needing != null)
+            {
+                Debug.LogError($"Can't remove {GetType().Name} because {needing.GetType().Name} depends on it");
                 return;
             }
             if (m_enabledCalled)

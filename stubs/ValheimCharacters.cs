@@ -59,6 +59,7 @@ public class Player : Humanoid
     /// <summary>Walking speed, metres per second.</summary>
     public float m_walkSpeed = 2f;
     private Vector2 m_lookYaw;
+    private bool m_blocking;
 
     private void OnDestroy()
     {
@@ -104,7 +105,10 @@ public class Player : Humanoid
         sync.SetFloat("forward_speed", walking ? m_walkSpeed : 0f);
         if (input && Input.GetKeyDown(KeyCode.Mouse0) && m_rightItem?.m_shared.m_attack != null)
             sync.SetTrigger(m_rightItem.m_shared.m_attack.m_attackAnimation);
-        sync.SetBool(Animator.StringToHash("blocking"), input && Input.GetKey(KeyCode.Mouse1));
+        bool blocking = input && Input.GetKey(KeyCode.Mouse1);
+        if (blocking != m_blocking)
+            sync.SetBool(Animator.StringToHash("blocking"), blocking);
+        m_blocking = blocking;
     }
 }
 
@@ -182,20 +186,51 @@ public class VisEquipment : MonoBehaviour
         UpdateEquipmentVisuals();
     }
 
-    /// <summary>Reads the worn items from the ZDO when it has one.</summary>
+    /// <summary>Reads the worn items from the ZDO when it has one, and shows each.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateEquipmentVisuals()
     {
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
-        if (zdo == null)
+        if (zdo != null)
+        {
+            m_leftItem = zdo.GetInt(ZDOVars.s_leftItem);
+            m_rightItem = zdo.GetInt(ZDOVars.s_rightItem);
+            m_chestItem = zdo.GetInt(ZDOVars.s_chestItem);
+            m_legItem = zdo.GetInt(ZDOVars.s_legItem);
+            m_helmetItem = zdo.GetInt(ZDOVars.s_helmetItem);
+            m_shoulderItem = zdo.GetInt(ZDOVars.s_shoulderItem);
+            m_utilityItem = zdo.GetInt(ZDOVars.s_utilityItem);
+        }
+        Show("RightHand", m_rightItem);
+        Show("LeftHand", m_leftItem);
+        Show("Helmet", m_helmetItem);
+        Show("Chest", m_chestItem);
+        Show("Legs", m_legItem);
+        Show("Shoulder", m_shoulderItem);
+        Show("Utility", m_utilityItem);
+    }
+
+    /// <summary>The item's model, named as the item, under the attach point of its slot.</summary>
+    private void Show(string slot, int itemHash)
+    {
+        GameObject prefab = itemHash != 0 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(itemHash) : null;
+        Transform point = transform.Find(slot);
+        if (point == null)
+        {
+            if (prefab == null)
+                return;
+            point = new GameObject(slot).transform;
+            point.SetParent(transform, false);
+        }
+        Transform shown = point.childCount > 0 ? point.GetChild(0) : null;
+        if (shown != null && prefab != null && shown.name == prefab.name)
             return;
-        m_leftItem = zdo.GetInt(ZDOVars.s_leftItem);
-        m_rightItem = zdo.GetInt(ZDOVars.s_rightItem);
-        m_chestItem = zdo.GetInt(ZDOVars.s_chestItem);
-        m_legItem = zdo.GetInt(ZDOVars.s_legItem);
-        m_helmetItem = zdo.GetInt(ZDOVars.s_helmetItem);
-        m_shoulderItem = zdo.GetInt(ZDOVars.s_shoulderItem);
-        m_utilityItem = zdo.GetInt(ZDOVars.s_utilityItem);
+        if (shown != null)
+            DestroyImmediate(shown.gameObject);
+        if (prefab == null)
+            return;
+        Transform model = prefab.transform.Find("attach") ?? prefab.transform.Find("attach_skin") ?? prefab.transform.Find("model");
+        Instantiate(model.gameObject, point, false).name = prefab.name;
     }
 }
 

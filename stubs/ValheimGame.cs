@@ -168,6 +168,7 @@ public class Menu : MonoBehaviour
     {
         m_root = new GameObject("Menu", typeof(RectTransform), typeof(VerticalLayoutGroup));
         m_root.transform.SetParent(transform, false);
+        m_root.transform.localPosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         m_root.SetActive(false);
         Button above = null;
         foreach (string line in new[] { "Continue", "Settings", "Logout" })

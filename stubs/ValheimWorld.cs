@@ -183,21 +183,27 @@ public static class ValheimHost
         Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, "swing_axe");
         Item("ArmorLeatherChest", ItemDrop.ItemData.ItemType.Chest);
         Item("HelmetLeather", ItemDrop.ItemData.ItemType.Helmet);
-        Item("GoblinSpear", ItemDrop.ItemData.ItemType.OneHandedWeapon, "spear_poke").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackType = Attack.AttackType.Horizontal;
+        Attack spearThrow = Item("GoblinSpear", ItemDrop.ItemData.ItemType.OneHandedWeapon, "spear_poke").GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack;
+        spearThrow.m_attackAnimation = "spear_throw";
+        spearThrow.m_attackType = Attack.AttackType.Projectile;
         Item("GoblinClub", ItemDrop.ItemData.ItemType.OneHandedWeapon, "swing_club");
         Item("GoblinHelmet", ItemDrop.ItemData.ItemType.Helmet);
         Item("GoblinLegband", ItemDrop.ItemData.ItemType.Legs);
         Item("Wood", ItemDrop.ItemData.ItemType.Material).GetComponent<ZSyncTransform>().m_syncRotation = true;
 
-        GameObject player = Creature<Player>("Player", 25f, new Vector3(0.6f, 1.8f, 0.4f), "footstep_player", "swing_axe", "spear_poke", "swing_club", "emote_wave");
+        GameObject player = Creature<Player>("Player", 25f, new Vector3(0.6f, 1.8f, 0.4f), "footstep_player", "swing_axe", "emote_wave");
         player.AddComponent<VisEquipment>().m_isPlayer = true;
         player.transform.Find("Visual").gameObject.AddComponent<Cloth>();
 
-        Creature<Humanoid>("Greydwarf", 40f, new Vector3(0.8f, 1.4f, 0.6f), "footstep_greydwarf", "attack", "taunt");
-        Creature<Humanoid>("Boar", 10f, new Vector3(0.8f, 0.8f, 1.2f), "footstep_boar", "attack");
+        // The Greydwarf lists its steps the other way round; the Boar has a third, reached at a
+        // walk, that the player's own list lacks.
+        Creature<Humanoid>("Greydwarf", 40f, new Vector3(0.8f, 1.4f, 0.6f), "footstep_greydwarf", "attack", "taunt")
+            .GetComponent<FootStep>().m_effects.Reverse();
+        Creature<Humanoid>("Boar", 10f, new Vector3(0.8f, 0.8f, 1.2f), "footstep_boar", "attack")
+            .GetComponent<FootStep>().m_effects.Add(new FootStep.StepEffect { m_name = "footstep_boar_trot", m_minSpeed = 1.5f });
         Creature<Humanoid>("ModdedTroll", 600f, new Vector3(2f, 4f, 2f), "footstep_troll", "attack");
 
-        GameObject goblin = Creature<Humanoid>("Goblin", 175f, new Vector3(0.8f, 1.5f, 0.6f), "footstep_goblin", "attack_spear", "attack_club", "block");
+        GameObject goblin = Creature<Humanoid>("Goblin", 175f, new Vector3(0.8f, 1.5f, 0.6f), "footstep_goblin", "spear_poke", "spear_throw", "swing_club", "taunt");
         goblin.AddComponent<VisEquipment>();
         var humanoid = goblin.GetComponent<Humanoid>();
         humanoid.m_randomWeapon = new[] { Content("GoblinSpear"), Content("GoblinClub") };
