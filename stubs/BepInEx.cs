@@ -237,13 +237,11 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
             : base(file, section, key, description)
         {
-            DefaultValue = defaultValue;
             m_value = Clamp(defaultValue);
         }
 
         public event EventHandler SettingChanged;
 
-        public T DefaultValue { get; }
         public override Type SettingType => typeof(T);
 
         public T Value

@@ -41,8 +41,6 @@ namespace UnityEngine
         }
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => m_instanceId;
-
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = a is null || a.m_destroyed;
@@ -112,10 +110,6 @@ namespace UnityEngine
                 c.DestroyNow();
             else
                 obj.m_destroyed = true;
-        }
-
-        public static void DontDestroyOnLoad(Object target)
-        {
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
@@ -522,33 +516,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            PlayerLoop.s_coroutines.Add((this, routine));
-            return new Coroutine();
-        }
-
-        public void StopAllCoroutines() => PlayerLoop.s_coroutines.RemoveAll(c => c.Item1 == this);
-
-        public void Invoke(string methodName, float time) => PlayerLoop.Send(this, methodName);
-
-        public void CancelInvoke()
-        {
-        }
-    }
-
-    public sealed class Coroutine
-    {
-    }
-
-    public class WaitForSeconds
-    {
-        internal readonly float m_seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            m_seconds = seconds;
-        }
     }
 
     /// <summary>
@@ -558,7 +525,6 @@ namespace UnityEngine
     public static class PlayerLoop
     {
         internal static readonly List<Object> s_pendingDestroy = new List<Object>();
-        internal static readonly List<(MonoBehaviour, IEnumerator)> s_coroutines = new List<(MonoBehaviour, IEnumerator)>();
         public const float FrameStep = 1f / 50f;
 
         private static MethodInfo Message(Type type, string name)
@@ -647,23 +613,6 @@ namespace UnityEngine
             foreach (MonoBehaviour mb in Running())
                 if (mb && mb.m_started)
                     Send(mb, "Update");
-            foreach (var (owner, routine) in s_coroutines.ToArray())
-            {
-                if (!owner || !owner.isActiveAndEnabled)
-                    continue;
-                bool more;
-                try
-                {
-                    more = routine.MoveNext();
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogException(ex);
-                    more = false;
-                }
-                if (!more)
-                    s_coroutines.Remove((owner, routine));
-            }
             foreach (MonoBehaviour mb in Running())
                 if (mb && mb.m_started)
                     Send(mb, "LateUpdate");
@@ -698,7 +647,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
 
         internal static void Advance(float step)
@@ -706,7 +654,7 @@ namespace UnityEngine
             frameCount++;
             unscaledDeltaTime = step;
             unscaledTime += step;
-            deltaTime = step * timeScale;
+            deltaTime = step;
             time += deltaTime;
         }
     }
@@ -748,8 +696,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         /// <summary>Host side: the key goes down in the next frame.</summary>
         public static void Press(KeyCode key)

@@ -226,8 +226,6 @@ namespace UnityEngine
     {
         public string name;
         public AnimatorControllerParameterType type;
-
-        public int nameHash => Animator.StringToHash(name);
     }
 
     public class RuntimeAnimatorController : Object
@@ -325,7 +323,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
     }
 
     public struct RaycastHit
@@ -339,7 +336,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int AllLayers = -1;
-        public const int DefaultRaycastLayers = -5;
 
         /// <summary>
         /// A downward or any-direction ray against every active collider's box, nearest first.

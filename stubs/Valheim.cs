@@ -37,7 +37,6 @@ public static class ZDOVars
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_seed = "seed".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
-    public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_animationSpeed = "anim_speed".GetStableHashCode();
     public static readonly int s_leftItem = "leftItem".GetStableHashCode();
     public static readonly int s_rightItem = "rightItem".GetStableHashCode();
@@ -186,8 +185,6 @@ public class ZPackage
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
 
     public byte[] GetArray() => m_stream.ToArray();
-    public void SetPos(int pos) => m_stream.Position = pos;
-    public int Size() => (int)m_stream.Length;
 }
 
 public class ZDO
@@ -244,17 +241,13 @@ public class ZDO
         IncreaseDataRevision();
     }
 
-    public bool IsOwner() => ZDOMan.instance != null && m_owner == ZDOMan.instance.SessionID;
-
     public int GetInt(int hash, int defaultValue = 0) => ZDOExtraData.Get(ZDOExtraData.s_ints, m_uid, hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => ZDOExtraData.Get(ZDOExtraData.s_floats, m_uid, hash, defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => ZDOExtraData.Get(ZDOExtraData.s_longs, m_uid, hash, defaultValue);
-    public string GetString(int hash, string defaultValue = "") => ZDOExtraData.Get(ZDOExtraData.s_strings, m_uid, hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => ZDOExtraData.Get(ZDOExtraData.s_vec3, m_uid, hash, defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
 
     public void Set(int hash, int value, bool okForNotOwner = false)
     {
@@ -734,8 +727,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
 
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
-
-    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
 
     public void Register(string name, Action<long, object[]> function) => m_functions[name] = function;
 

@@ -146,7 +146,6 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
         public int m_variant;
         public int m_quality = 1;
-        public GameObject m_dropPrefab;
 
         public bool HavePrimaryAttack() => !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
 
@@ -234,11 +233,6 @@ public class VisEquipment : MonoBehaviour
     }
 }
 
-public class EffectList
-{
-    public GameObject[] m_effectPrefabs = new GameObject[0];
-}
-
 public class FootStep : MonoBehaviour
 {
     [Serializable]
@@ -246,7 +240,6 @@ public class FootStep : MonoBehaviour
     {
         public string m_name = string.Empty;
         public float m_minSpeed;
-        public EffectList m_effectPrefabs = new EffectList();
     }
 
     public List<StepEffect> m_effects = new List<StepEffect>();

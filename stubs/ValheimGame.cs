@@ -95,13 +95,11 @@ public class Terminal : MonoBehaviour
     {
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(' ');
         }
 
         public string[] Args { get; }
-        public string FullLine { get; }
         public Terminal Context { get; }
         public int Length => Args.Length;
         public string this[int i] => Args[i];

@@ -76,7 +76,6 @@ public static class ValheimHost
         player.m_name = playerName;
         ZDO zdo = player.m_nview.GetZDO();
         zdo.Set(ZDOVars.s_playerID, HostSession);
-        zdo.Set(ZDOVars.s_playerName, playerName);
         Wear(player, zdo, "AxeStone", ZDOVars.s_rightItem);
         Wear(player, zdo, "ArmorLeatherChest", ZDOVars.s_chestItem);
         Wear(player, zdo, "HelmetLeather", ZDOVars.s_helmetItem);
@@ -99,9 +98,6 @@ public static class ValheimHost
             UnityEngine.Object.DestroyImmediate(Plugin);
         Plugin = null;
     }
-
-    /// <summary>The vanilla manifest's folder, under the game's data folder.</summary>
-    public static string ManifestPath => Path.Combine(Application.dataPath, "StreamingAssets", "SoftRef", "manifest");
 
     private static GameObject Prefab(string name, int layer, params Type[] components)
     {
@@ -168,7 +164,6 @@ public static class ValheimHost
         shared.m_itemType = type;
         shared.m_description = shared.m_name + "_description";
         shared.m_attack.m_attackAnimation = attack;
-        go.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = go;
         go.GetComponent<BoxCollider>().size = new Vector3(0.4f, 0.2f, 0.4f);
         // The model a hand holds is the "attach" child, the one a body wears "attach_skin".
         string model = attack.Length > 0 ? "attach" : type == ItemDrop.ItemData.ItemType.Material ? "model" : "attach_skin";
