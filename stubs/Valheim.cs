@@ -85,16 +85,12 @@ public static class ZDOExtraData
     public static readonly Dictionary<ZDOID, BinarySearchDictionary<int, int>> s_ints = new Dictionary<ZDOID, BinarySearchDictionary<int, int>>();
     public static readonly Dictionary<ZDOID, BinarySearchDictionary<int, float>> s_floats = new Dictionary<ZDOID, BinarySearchDictionary<int, float>>();
     public static readonly Dictionary<ZDOID, BinarySearchDictionary<int, long>> s_longs = new Dictionary<ZDOID, BinarySearchDictionary<int, long>>();
-    public static readonly Dictionary<ZDOID, BinarySearchDictionary<int, string>> s_strings = new Dictionary<ZDOID, BinarySearchDictionary<int, string>>();
     public static readonly Dictionary<ZDOID, BinarySearchDictionary<int, Vector3>> s_vec3 = new Dictionary<ZDOID, BinarySearchDictionary<int, Vector3>>();
     /// <summary>The world save's snapshot of every ZDO's ints, written while the save runs.</summary>
     public static Dictionary<ZDOID, BinarySearchDictionary<int, int>> s_saveInts = new Dictionary<ZDOID, BinarySearchDictionary<int, int>>();
 
     public static void Set(ZDOID id, int hash, int value) => ZDOHelper.InitAndSet(s_ints, id, hash, value);
     public static void Set(ZDOID id, int hash, float value) => ZDOHelper.InitAndSet(s_floats, id, hash, value);
-    public static void Set(ZDOID id, int hash, long value) => ZDOHelper.InitAndSet(s_longs, id, hash, value);
-    public static void Set(ZDOID id, int hash, string value) => ZDOHelper.InitAndSet(s_strings, id, hash, value);
-    public static void Set(ZDOID id, int hash, Vector3 value) => ZDOHelper.InitAndSet(s_vec3, id, hash, value);
 
     internal static T Get<T>(Dictionary<ZDOID, BinarySearchDictionary<int, T>> table, ZDOID id, int hash, T defaultValue)
         => table.TryGetValue(id, out var values) && values.TryGetValue(hash, out T value) ? value : defaultValue;
@@ -107,7 +103,6 @@ public static class ZDOExtraData
         s_ints.Remove(id);
         s_floats.Remove(id);
         s_longs.Remove(id);
-        s_strings.Remove(id);
         s_vec3.Remove(id);
     }
 
@@ -249,52 +244,22 @@ public class ZDO
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => ZDOExtraData.Get(ZDOExtraData.s_vec3, m_uid, hash, defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
 
-    public void Set(int hash, int value, bool okForNotOwner = false)
+    /// <summary>A changed value is stored and bumps the data revision.</summary>
+    private void Set<T>(Dictionary<ZDOID, BinarySearchDictionary<int, T>> table, int hash, T value)
     {
-        if (ZDOExtraData.s_ints.TryGetValue(m_uid, out var values) && values.TryGetValue(hash, out int old) && old == value)
+        if (table.TryGetValue(m_uid, out var values) && values.TryGetValue(hash, out T old) && EqualityComparer<T>.Default.Equals(old, value))
             return;
-        ZDOExtraData.Set(m_uid, hash, value);
+        ZDOHelper.InitAndSet(table, m_uid, hash, value);
         IncreaseDataRevision();
     }
 
+    public void Set(int hash, int value, bool okForNotOwner = false) => Set(ZDOExtraData.s_ints, hash, value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-
-    public void Set(int hash, float value)
-    {
-        if (ZDOExtraData.s_floats.TryGetValue(m_uid, out var values) && values.TryGetValue(hash, out float old) && old == value)
-            return;
-        ZDOExtraData.Set(m_uid, hash, value);
-        IncreaseDataRevision();
-    }
-
+    public void Set(int hash, float value) => Set(ZDOExtraData.s_floats, hash, value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-
-    public void Set(int hash, long value)
-    {
-        if (ZDOExtraData.s_longs.TryGetValue(m_uid, out var values) && values.TryGetValue(hash, out long old) && old == value)
-            return;
-        ZDOExtraData.Set(m_uid, hash, value);
-        IncreaseDataRevision();
-    }
-
-    public void Set(int hash, string value)
-    {
-        if (ZDOExtraData.s_strings.TryGetValue(m_uid, out var values) && values.TryGetValue(hash, out string old) && old == value)
-            return;
-        ZDOExtraData.Set(m_uid, hash, value);
-        IncreaseDataRevision();
-    }
-
-    public void Set(int hash, Vector3 value)
-    {
-        if (ZDOExtraData.s_vec3.TryGetValue(m_uid, out var values) && values.TryGetValue(hash, out Vector3 old) && old == value)
-            return;
-        ZDOExtraData.Set(m_uid, hash, value);
-        IncreaseDataRevision();
-    }
-
+    public void Set(int hash, long value) => Set(ZDOExtraData.s_longs, hash, value);
+    public void Set(int hash, Vector3 value) => Set(ZDOExtraData.s_vec3, hash, value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-
     public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
 
     public bool RemoveInt(int hash)
@@ -344,7 +309,6 @@ public class ZDO
         WriteTable(pkg, ints, m_uid, pkg.Write);
         WriteTable(pkg, ZDOExtraData.s_floats, m_uid, pkg.Write);
         WriteTable(pkg, ZDOExtraData.s_longs, m_uid, pkg.Write);
-        WriteTable(pkg, ZDOExtraData.s_strings, m_uid, pkg.Write);
         WriteTable(pkg, ZDOExtraData.s_vec3, m_uid, pkg.Write);
     }
 
@@ -355,7 +319,6 @@ public class ZDO
         ReadTable(pkg, ZDOExtraData.s_ints, pkg.ReadInt);
         ReadTable(pkg, ZDOExtraData.s_floats, pkg.ReadSingle);
         ReadTable(pkg, ZDOExtraData.s_longs, pkg.ReadLong);
-        ReadTable(pkg, ZDOExtraData.s_strings, pkg.ReadString);
         ReadTable(pkg, ZDOExtraData.s_vec3, pkg.ReadVector3);
     }
 

@@ -81,7 +81,6 @@ public class PeerGame
         seen.m_ints = Table(pkg, pkg.ReadInt);
         seen.m_floats = Table(pkg, pkg.ReadSingle);
         seen.m_longs = Table(pkg, pkg.ReadLong);
-        Table(pkg, pkg.ReadString);
         Table(pkg, pkg.ReadVector3);
     }
 
