@@ -90,7 +90,9 @@ public class Player : Humanoid
         if (this != m_localPlayer)
             return;
         bool input = TakeInput();
-        SetMouseLook(input ? new Vector2(ZInput.GetMouseDelta().x, 0f) : Vector2.zero);
+        // The mouse's move is read every frame, so a move while input is blocked is gone after it.
+        Vector2 look = ZInput.GetMouseDelta();
+        SetMouseLook(input ? new Vector2(look.x, 0f) : Vector2.zero);
         ZSyncAnimation sync = GetComponent<ZSyncAnimation>();
         bool walking = input && Input.GetKey(KeyCode.W);
         if (walking)
