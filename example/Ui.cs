@@ -173,6 +173,8 @@ namespace Example
                 foreach (IPointerEnterHandler handler in Listening<IPointerEnterHandler>(entered))
                     handler.OnPointerEnter(new PointerEventData());
             s_under = under;
+            // The move takes a frame of its own, before what the mouse does there.
+            PlayerLoop.Frame();
         }
 
         private static IEnumerable<T> Listening<T>(GameObject go) =>
