@@ -33,7 +33,8 @@ namespace Example
                 Cloth[] cloths = you.GetComponentsInChildren<Cloth>(true);
                 FootStep steps = you.GetComponent<FootStep>();
                 text.Append($"  you: {you.name}, renderers on {own.Count(r => r.enabled)}/{own.Length}, " +
-                            $"cloth on {cloths.Count(c => c.enabled)}/{cloths.Length}, steps [{string.Join(", ", steps.m_played)}]\n");
+                            $"cloth on {cloths.Count(c => c.enabled)}/{cloths.Length}, steps [{string.Join(", ", steps.m_played)}], " +
+                            $"camera {ValheimHost.Camera.m_distance:0.0} m behind\n");
                 steps.m_played.Clear();
             }
             return text.ToString();

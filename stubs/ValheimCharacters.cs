@@ -58,7 +58,6 @@ public class Player : Humanoid
     public bool m_publicPosition = true;
     /// <summary>Walking speed, metres per second.</summary>
     public float m_walkSpeed = 2f;
-    private Vector2 m_lookYaw;
     private bool m_blocking;
 
     private void OnDestroy()
@@ -80,8 +79,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMouseLook(Vector2 mouseLook)
     {
-        m_lookYaw += mouseLook;
-        transform.rotation = Quaternion.Euler(0f, m_lookYaw.x, 0f);
+        transform.rotation = Quaternion.Euler(0f, transform.eulerAngles.y + mouseLook.x, 0f);
     }
 
     /// <summary>The local player walks with W, attacks with the left button and blocks with the right.</summary>

@@ -275,7 +275,7 @@ public class ZoneSystem : MonoBehaviour
         => new Vector2Int(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize), Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize));
 }
 
-/// <summary>The terrain of a zone: a gentle slope, rising along X.</summary>
+/// <summary>The terrain of a zone: the world's gentle slope, rising along X, over the zone's square.</summary>
 public class Heightmap : MonoBehaviour, Physics.IHeightSurface
 {
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
@@ -316,7 +316,7 @@ public class Heightmap : MonoBehaviour, Physics.IHeightSurface
         height = 0f;
         if (Mathf.Abs(local.x) > half || Mathf.Abs(local.z) > half)
             return false;
-        height = transform.position.y + local.x * m_slope;
+        height = worldPos.x * m_slope;
         return true;
     }
 
@@ -332,7 +332,6 @@ public class HeightmapBuilder
 {
     public static HeightmapBuilder instance { get; set; }
 
-    /// <summary>The terrain of every zone is built when the world boots.</summary>
-    public bool IsTerrainReady(Vector3 position, int width, float scale, bool isDistantLod, WorldGenerator worldGen)
-        => Heightmap.GetHeight(position, out _);
+    /// <summary>The terrain is the world's slope, known everywhere: every zone is ready to build.</summary>
+    public bool IsTerrainReady(Vector3 position, int width, float scale, bool isDistantLod, WorldGenerator worldGen) => true;
 }

@@ -172,6 +172,16 @@ namespace Disguise.Tests
         }
 
         [Fact]
+        public void OutsideTheLoadedTerrainTheZoneProbeFindsTheGround()
+        {
+            Player.m_localPlayer.transform.position = new Vector3(40f, 4f, 40f);
+            World.Run("disguise set Wood");
+            PlayerLoop.Run(DisguiseConfig.ConfigRefreshHold.Value + 0.5f);
+            Assert.Equal(4.15f, World.Seen.m_position.y, 2);
+            Assert.Contains(Heightmap.GetAllHeightmaps(), h => h.transform.position == new Vector3(64f, 0f, 64f));
+        }
+
+        [Fact]
         public void SaveWritesThePlayerBodyWithItsGearAndLoadPutsTheDisguiseBack()
         {
             World.Run("disguise set Goblin");

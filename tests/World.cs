@@ -62,7 +62,7 @@ namespace Disguise.Tests
             FlightControl.Disable();
             PoseControl.SetOffset(0f, 0f, 0f);
             PoseControl.SetRotation(0f, 0f, 0f);
-            Player.m_localPlayer.transform.position = Vector3.zero;
+            Player.m_localPlayer.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
             PlayerLoop.Run(2.5f);
             Seen?.m_received.Clear();
         }
