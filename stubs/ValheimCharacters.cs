@@ -73,8 +73,9 @@ public class Player : Humanoid
     {
     }
 
+    /// <summary>The game's own input stops while its pause menu is open.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool TakeInput() => true;
+    private bool TakeInput() => Menu.instance == null || !Menu.instance.IsVisible();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMouseLook(Vector2 mouseLook)
