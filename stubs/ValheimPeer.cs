@@ -20,7 +20,6 @@ public class PeerGame
         public Vector3 m_rotation;
         public Dictionary<int, int> m_ints = new Dictionary<int, int>();
         public Dictionary<int, float> m_floats = new Dictionary<int, float>();
-        public Dictionary<int, long> m_longs = new Dictionary<int, long>();
         /// <summary>Every position received since the last look.</summary>
         public List<Vector3> m_received = new List<Vector3>();
 
@@ -80,7 +79,7 @@ public class PeerGame
         seen.m_rotation = pkg.ReadVector3();
         seen.m_ints = Table(pkg, pkg.ReadInt);
         seen.m_floats = Table(pkg, pkg.ReadSingle);
-        seen.m_longs = Table(pkg, pkg.ReadLong);
+        Table(pkg, pkg.ReadLong);
         Table(pkg, pkg.ReadVector3);
     }
 
