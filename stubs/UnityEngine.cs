@@ -175,7 +175,8 @@ namespace UnityEngine
             {
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsInitOnly && field.FieldType.IsValueType == false && IsContainer(field.FieldType) == false && !typeof(Object).IsAssignableFrom(field.FieldType))
+                    // A readonly plain reference keeps what the new component's constructor made.
+                    if (field.IsInitOnly && !field.FieldType.IsValueType && !IsContainer(field.FieldType) && !typeof(Object).IsAssignableFrom(field.FieldType))
                         continue;
                     if (t == typeof(Transform) && (field.Name == nameof(Transform.m_children) || field.Name == nameof(Transform.m_parent)))
                         continue;

@@ -657,7 +657,6 @@ public class ZNetView : MonoBehaviour
     public static bool m_useInitZDO;
     public static ZDO m_initZDO;
 
-    public bool m_persistent = true;
     private ZDO m_zdo;
 
     /// <summary>The RPCs each object answers, by name.</summary>
@@ -676,7 +675,6 @@ public class ZNetView : MonoBehaviour
             string prefabName = gameObject.name.Split('(')[0];
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefabName.GetStableHashCode());
             m_zdo.SetRotation(transform.rotation);
-            m_zdo.m_persistent = m_persistent;
         }
         if (m_zdo != null)
             ZNetScene.instance?.AddInstance(m_zdo, this);

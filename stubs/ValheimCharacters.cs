@@ -313,9 +313,6 @@ public class ZSyncAnimation : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetBool(string name, bool value) => SetBool(Animator.StringToHash(name), value);
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetBool(int hash, bool value)
     {
         m_animator?.SetBool(hash, value);
