@@ -248,13 +248,16 @@ public class FootStep : MonoBehaviour
     public List<string> m_played = new List<string>();
     private float m_distance;
     private Vector3 m_lastPosition;
+    private ZNetView m_nview;
 
     private void Start()
     {
+        m_nview = GetComponent<ZNetView>();
+        m_nview.Register("Step", (sender, args) => RPC_Step(sender, (int)args[0], (Vector3)args[1]));
         m_lastPosition = transform.position;
     }
 
-    /// <summary>A step each metre walked.</summary>
+    /// <summary>A step each metre walked, played here and on every peer.</summary>
     private void Update()
     {
         m_distance += Vector3.Distance(transform.position, m_lastPosition);
@@ -265,7 +268,7 @@ public class FootStep : MonoBehaviour
         m_distance = 0f;
         int effectIndex = FindBestStepEffect(speed);
         if (effectIndex >= 0)
-            RPC_Step(0L, effectIndex, transform.position);
+            m_nview.InvokeRPC(ZNetView.Everybody, "Step", effectIndex, transform.position);
     }
 
     /// <summary>The fastest step effect the speed reaches.</summary>

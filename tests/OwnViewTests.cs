@@ -103,18 +103,29 @@ namespace Disguise.Tests
         [Fact]
         public void StepsTakeTheCreaturesIndexAndSkipOnesWeLack()
         {
+            // The Greydwarf's walk is its second step, the Boar's its third.
             FootStep steps = Player.m_localPlayer.GetComponent<FootStep>();
             steps.m_played.Clear();
+            ValheimHost.PeerGame.m_rpcs.Clear();
             Walk(2f);
             Assert.NotEmpty(steps.m_played);
             Assert.All(steps.m_played, s => Assert.Equal("footstep_player_run", s));
+            Assert.Contains(ValheimHost.PeerGame.m_rpcs, r => r.StartsWith("Step(1, ") && r.EndsWith(" on ZDO 1:1"));
 
             World.Run("disguise set Boar");
             steps.m_played.Clear();
+            ValheimHost.PeerGame.m_rpcs.Clear();
             int logged = World.Log.Count;
             Walk(2f);
             Assert.Empty(steps.m_played);
+            Assert.Contains(ValheimHost.PeerGame.m_rpcs, r => r.StartsWith("Step(2, "));
             Assert.DoesNotContain(World.Log.Skip(logged), l => l.StartsWith("[Error"));
+
+            World.Run("disguise disable");
+            ValheimHost.PeerGame.m_rpcs.Clear();
+            Walk(2f);
+            Assert.Contains(ValheimHost.PeerGame.m_rpcs, r => r.StartsWith("Step(0, "));
+            Assert.Equal("footstep_player_walk", steps.m_played.Last());
         }
     }
 }
