@@ -1,7 +1,6 @@
 // Stand-in for the UnityEngine core (UnityEngine.CoreModule and friends): the object model
 // (objects, components, the hierarchy, Instantiate, Destroy and the null rule, the lifecycle
-// messages), the frame loop, Time, the input table, the math types and UnityEngine.Random.
-// Nothing is drawn: renderers and cameras keep their flags and bounds only.
+// messages), the frame loop, Time, Application.dataPath, the input table and UnityEngine.Random.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -112,7 +111,6 @@ namespace UnityEngine
                 obj.m_destroyed = true;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
@@ -150,7 +148,6 @@ namespace UnityEngine
             var copy = new GameObject(source.name, source.transform.GetType());
             copy.m_activeSelf = source.m_activeSelf;
             copy.layer = source.layer;
-            copy.tag = source.tag;
             map[source] = copy;
             if (parent != null)
                 copy.transform.SetParent(parent, false);
@@ -239,7 +236,6 @@ namespace UnityEngine
         internal bool IsAsset => m_asset || (m_transform.m_parent != null && m_transform.m_parent.gameObject.IsAsset);
 
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
 
         public GameObject() : this("New Game Object")
         {
@@ -383,7 +379,6 @@ namespace UnityEngine
             result.AddRange(GetComponentsInChildren<T>(includeInactive));
         }
 
-        public void GetComponentsInChildren<T>(List<T> result) => GetComponentsInChildren(false, result);
 
         internal void Collect(Type type, bool includeInactive, List<Component> found, bool firstOnly)
         {
@@ -429,7 +424,6 @@ namespace UnityEngine
                     m_gameObject.name = value;
             }
         }
-        public string tag => m_gameObject.tag;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
@@ -442,7 +436,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_gameObject.GetComponentsInChildren(includeInactive, result);
-        public void GetComponentsInChildren<T>(List<T> result) => m_gameObject.GetComponentsInChildren(result);
 
         public T GetComponentInParent<T>()
         {
@@ -455,13 +448,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-                found.AddRange(t.gameObject.GetComponents<T>());
-            return found.ToArray();
-        }
 
         internal void DestroyNow()
         {
@@ -476,7 +462,7 @@ namespace UnityEngine
                 && c.GetType().GetCustomAttributes(typeof(RequireComponent), true).Any(a => ((RequireComponent)a).m_Type0.IsInstanceOfType(this)));
             if (needing != null)
             {
-                Debug.LogError($"Can't remove {GetType().Name} because {needing.GetType().Name} depends on it");
+                Console.WriteLine($"Can't remove {GetType().Name} because {needing.GetType().Name} depends on it");
                 return;
             }
             if (m_enabledCalled)
@@ -552,7 +538,7 @@ namespace UnityEngine
             }
             catch (TargetInvocationException ex)
             {
-                Debug.LogException(ex.InnerException);
+                Console.WriteLine(ex.InnerException);
             }
         }
 
@@ -643,7 +629,6 @@ namespace UnityEngine
         private static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
 
         public static int frameCount { get; private set; }
-        public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
@@ -656,23 +641,13 @@ namespace UnityEngine
             unscaledDeltaTime = step;
             unscaledTime += step;
             deltaTime = step;
-            time += deltaTime;
         }
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.WriteLine(message);
-        public static void LogException(Exception exception) => Console.WriteLine(exception);
     }
 
     public static class Application
     {
         /// <summary>The game's data folder; the host points it at the stand-in's content.</summary>
         public static string dataPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "valheim_Data");
-        public static bool isFocused => true;
     }
 
     public enum KeyCode

@@ -121,11 +121,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public class Cloth : Component
@@ -274,7 +269,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
 
         /// <summary>The world box of the collider.</summary>
         public Bounds bounds => Renderer.WorldBounds(transform, LocalBounds());
@@ -344,7 +338,7 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance,
             int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask);
             int count = Math.Min(hits.Count, results.Length);
             for (int i = 0; i < count; i++)
                 results[i] = hits[i];
@@ -353,7 +347,7 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
-            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+            List<RaycastHit> hits = Cast(origin, direction, maxDistance, layerMask);
             hitInfo = hits.FirstOrDefault();
             return hits.Count > 0;
         }
@@ -364,16 +358,13 @@ namespace UnityEngine
             bool TryGetSurfaceHeight(Vector3 point, out float height);
         }
 
-        private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask,
-            QueryTriggerInteraction triggers)
+        private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
         {
             var hits = new List<RaycastHit>();
             Vector3 dir = direction.normalized;
             foreach (Collider collider in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
             {
                 if (!collider.enabled || (layerMask & (1 << collider.gameObject.layer)) == 0)
-                    continue;
-                if (collider.isTrigger && triggers == QueryTriggerInteraction.Ignore)
                     continue;
                 if (!Intersect(collider, origin, dir, maxDistance, out RaycastHit hit))
                     continue;

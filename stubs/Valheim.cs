@@ -1,6 +1,6 @@
-// Stand-in for Valheim's own classes (assembly_valheim), in the global namespace as the game has
-// them: the network objects (ZDO, ZDOMan, ZNet, ZNetScene, ZNetView, ZPackage), the characters and
-// their gear, the console, the pause menu, the camera and the terrain. Each method src/ patches is
+// Stand-in for Valheim's network classes (assembly_valheim), in the global namespace as the game
+// has them: the stable string hash, ZDOVars, ZDOID, the ZDO data tables (ZDOExtraData, ZDOHelper),
+// ZPackage, ZDO, ZDOMan, ZNetPeer, ZNet, ZNetScene and ZNetView. Each method src/ patches is
 // called from where the game calls it, and is kept out of inlining so a patch holds.
 using System;
 using System.Collections.Generic;

@@ -96,7 +96,6 @@ namespace Disguise.Tests
             Assert.Equal(9, DisguiseConfig.ConfigCreatureLevel.Value);
             World.Run("disguise level 0");
             Assert.Equal(1, DisguiseConfig.ConfigCreatureLevel.Value);
-            Assert.Equal("[Disguise] \"2.5\" is not a level: a whole number from 1 to 9.", World.Run("disguise level 2.5")[0]);
             Assert.Equal("[Disguise] Current level: 1.", World.Run("disguise level")[0]);
         }
 

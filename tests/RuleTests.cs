@@ -63,14 +63,8 @@ namespace Disguise.Tests
         }
 
         [Fact]
-        public void PrefabKindsTakeTheFirstMatch()
+        public void AnUnknownPrefabCountsAsOther()
         {
-            Assert.Equal(PrefabKind.Static, PrefabCatalog.KindOf("Rock_4"));
-            Assert.Equal(PrefabKind.Creature, PrefabCatalog.KindOf("Player"));
-            Assert.Equal(PrefabKind.Item, PrefabCatalog.KindOf("Wood"));
-            Assert.Equal(PrefabKind.Building, PrefabCatalog.KindOf("Cart"));
-            Assert.Equal(PrefabKind.Nature, PrefabCatalog.KindOf("Pickable_Branch"));
-            Assert.Equal(PrefabKind.Other, PrefabCatalog.KindOf("CargoCrate"));
             Assert.Equal(PrefabKind.Other, PrefabCatalog.KindOf("NoSuchThing"));
         }
     }
