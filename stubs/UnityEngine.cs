@@ -69,8 +69,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => Instantiate(original, null, false, (position, rotation));
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => Instantiate(original, parent, false, (position, rotation));
 
         private static T Instantiate<T>(T original, Transform parent, bool worldStays, (Vector3, Quaternion)? pose) where T : Object
         {
@@ -253,7 +251,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
 
         public bool activeInHierarchy
@@ -427,12 +424,9 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public Component GetComponent(string type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => m_gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_gameObject.GetComponentsInChildren(includeInactive, result);
@@ -632,7 +626,7 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; } = 0.02f;
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
 
         internal static void Advance(float step)
@@ -646,8 +640,8 @@ namespace UnityEngine
 
     public static class Application
     {
-        /// <summary>The game's data folder; the host points it at the stand-in's content.</summary>
-        public static string dataPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "valheim_Data");
+        /// <summary>The game's data folder: the stand-in's content, beside the build.</summary>
+        public static string dataPath { get; } = System.IO.Path.Combine(AppContext.BaseDirectory, "valheim_Data");
     }
 
     public enum KeyCode
@@ -723,7 +717,6 @@ namespace UnityEngine
 
         public static float value => (Next() & 0xFFFFFF) / (float)0x1000000;
 
-        public static float Range(float min, float max) => min + (max - min) * value;
 
         public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() % (uint)(max - min));
     }

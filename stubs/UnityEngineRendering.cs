@@ -142,7 +142,6 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
         public LightShadows shadows { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -322,7 +321,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
     }
@@ -382,14 +380,13 @@ namespace UnityEngine
                 {
                     if (!surface.TryGetSurfaceHeight(origin, out float height) || height > origin.y || origin.y - height > maxDistance)
                         return false;
-                    hit = new RaycastHit { point = new Vector3(origin.x, height, origin.z), normal = Vector3.up, distance = origin.y - height, collider = collider };
+                    hit = new RaycastHit { point = new Vector3(origin.x, height, origin.z), distance = origin.y - height, collider = collider };
                     return true;
                 }
             }
             Bounds b = collider.bounds;
             float tMin = 0f;
             float tMax = maxDistance;
-            Vector3 normal = Vector3.up;
             for (int axis = 0; axis < 3; axis++)
             {
                 float o = origin[axis];
@@ -404,23 +401,14 @@ namespace UnityEngine
                 }
                 float t1 = (lo - o) / d;
                 float t2 = (hi - o) / d;
-                float sign = -1f;
                 if (t1 > t2)
-                {
                     (t1, t2) = (t2, t1);
-                    sign = 1f;
-                }
-                if (t1 > tMin)
-                {
-                    tMin = t1;
-                    normal = Vector3.zero;
-                    normal[axis] = sign;
-                }
+                tMin = Mathf.Max(tMin, t1);
                 tMax = Mathf.Min(tMax, t2);
                 if (tMin > tMax)
                     return false;
             }
-            hit = new RaycastHit { point = origin + dir * tMin, normal = normal, distance = tMin, collider = collider };
+            hit = new RaycastHit { point = origin + dir * tMin, distance = tMin, collider = collider };
             return true;
         }
     }

@@ -239,7 +239,6 @@ public class ZDO
     public int GetInt(int hash, int defaultValue = 0) => ZDOExtraData.Get(ZDOExtraData.s_ints, m_uid, hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => ZDOExtraData.Get(ZDOExtraData.s_floats, m_uid, hash, defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => ZDOExtraData.Get(ZDOExtraData.s_longs, m_uid, hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => ZDOExtraData.Get(ZDOExtraData.s_vec3, m_uid, hash, defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
@@ -256,7 +255,6 @@ public class ZDO
     public void Set(int hash, int value, bool okForNotOwner = false) => Set(ZDOExtraData.s_ints, hash, value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, float value) => Set(ZDOExtraData.s_floats, hash, value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, long value) => Set(ZDOExtraData.s_longs, hash, value);
     public void Set(int hash, Vector3 value) => Set(ZDOExtraData.s_vec3, hash, value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);

@@ -70,16 +70,11 @@ public class Terminal : MonoBehaviour
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
             ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false)
         {
-            Command = command;
-            Description = description;
             m_action = action;
             m_optionsFetcher = optionsFetcher;
             m_alwaysRefreshTabOptions = alwaysRefreshTabOptions;
             commands[command] = this;
         }
-
-        public string Command { get; }
-        public string Description { get; }
 
         public List<string> GetTabOptions()
         {
