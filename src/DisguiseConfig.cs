@@ -40,7 +40,7 @@ namespace Disguise
         // "Player" is a case-insensitive request: a config file retyped as
         // "PLAYER" or "player" still holds the player's hands.
         internal static bool PlayerWeapons() =>
-            string.Equals(ConfigWhoseWeapons.Value, WeaponsPlayer,
+            string.Equals(ConfigWhoseWeapons.Value.Trim(), WeaponsPlayer,
                 StringComparison.OrdinalIgnoreCase);
 
         // The weapon named while ConfigWhoseWeapons holds neither word. Null while

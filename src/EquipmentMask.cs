@@ -76,9 +76,10 @@ namespace Disguise
         // The published answer: one bit per tier whose item was moved aside.
         internal static readonly int PublishKey = Key("cd_eq_pub");
 
-        // The values held out of the way, so End() can put back exactly what it pulled aside.
-        private static readonly int[] s_savedKeys = new int[s_vanillaKeys.Length * 2];
-        private static readonly int[] s_savedValues = new int[s_vanillaKeys.Length * 2];
+        // The values held out of the way, so End() can put back exactly what it pulled aside:
+        // two per tier and one for the published answer.
+        private static readonly int[] s_savedKeys = new int[s_vanillaKeys.Length * 2 + 1];
+        private static readonly int[] s_savedValues = new int[s_vanillaKeys.Length * 2 + 1];
 
         private static ZDO s_activeZdo;
         private static int s_savedCount;

@@ -282,8 +282,9 @@ internal static class GuiPreview
             return;
         }
 
-        // The texture is reassigned only when it changes, not on every tick.
-        if (image.texture != target)
+        // The texture is reassigned only when it changes or the image was hidden while there was
+        // none, not on every tick.
+        if (image.texture != target || !image.enabled)
         {
             image.texture = target;
             image.enabled = true;

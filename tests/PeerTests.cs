@@ -125,6 +125,14 @@ namespace Disguise.Tests
         [Fact]
         public void GoblinCostumeSendsItsRolledGearNeverOurArmor()
         {
+            // every slot worn under the Greydwarf: the mask hides all ten, the back ones too
+            int[] empty = EquipmentMask.s_vanillaKeys.Where(key => World.Body.GetInt(key) == 0).ToArray();
+            foreach (int key in empty)
+                World.Body.Set(key, "AxeStone".GetStableHashCode());
+            PlayerLoop.Run(0.5f);
+            Assert.Equal("-", World.Name(World.Seen.Item(ZDOVars.s_leftBackItem)));
+            foreach (int key in empty)
+                World.Body.Set(key, 0);
             World.Run("disguise set Goblin");
             PlayerLoop.Run(0.5f);
             var seen = World.Seen;
