@@ -137,15 +137,15 @@ namespace Disguise
             }
 
             ZNetScene scene = ZNetScene.instance;
-            GameObject controller = scene != null ? scene.GetPrefab(creature) : null;
+            GameObject prefab = scene != null ? scene.GetPrefab(creature) : null;
 
-            if (scene == null || controller == null)
+            if (scene == null || prefab == null)
             {
                 Disguise.LogDebug($"Preview: no prefab named \"{creature}\".");
                 return null;
             }
 
-            int hash = scene.GetPrefabHash(controller);
+            int hash = scene.GetPrefabHash(prefab);
 
             GameObject clone = GhostFactory.BuildInert(
                 hash,
@@ -176,7 +176,7 @@ namespace Disguise
                 }
             }
 
-            LevelSkin.Apply(clone, controller, DisguiseConfig.ConfigCreatureLevel.Value);
+            LevelSkin.Apply(clone, prefab, DisguiseConfig.ConfigCreatureLevel.Value);
 
             return clone;
         }
@@ -216,7 +216,7 @@ namespace Disguise
         {
             Renderer[] renderers = clone.GetComponentsInChildren<Renderer>(true);
 
-            bool mixed = false;
+            bool hasBox = false;
             Bounds natural = default;
             int measured = 0;
             int posed = 0;
@@ -237,10 +237,10 @@ namespace Disguise
 
                 // The first box is taken as it is. Encapsulating into a default Bounds would also
                 // pull in the world origin.
-                if (!mixed)
+                if (!hasBox)
                 {
                     natural = region;
-                    mixed = true;
+                    hasBox = true;
                 }
                 else
                 {
@@ -248,7 +248,7 @@ namespace Disguise
                 }
             }
 
-            if (!mixed)
+            if (!hasBox)
             {
                 Disguise.LogWarning($"Preview: {clone.name} has no mesh to show.");
                 return false;
@@ -269,9 +269,9 @@ namespace Disguise
 
             // The scale grows about the clone's pivot, so the centre moves away from that pivot by
             // the same factor. A centre 1 m above the pivot, grown 5x, ends up 5 m above it.
-            Vector3 trims = clone.transform.position;
+            Vector3 pivot = clone.transform.position;
 
-            s_center = trims + (natural.center - trims) * grow;
+            s_center = pivot + (natural.center - pivot) * grow;
             s_radius = Mathf.Max(natural.extents.magnitude, MinFramedDistance) * grow;
             s_distance = naturalDistance * grow;
             s_yaw = 0f;
@@ -440,18 +440,18 @@ namespace Disguise
             float d = bounds.size.z;
 
             // The footprint's diagonal is the widest the footprint can show as the creature turns.
-            float faceDepth = Mathf.Sqrt(w * w + d * d);
+            float diagonal = Mathf.Sqrt(w * w + d * d);
             float tilt = Tilt * Mathf.Deg2Rad;
             // This is the height seen from a camera tilted down by Tilt. For a box 1 m wide, 1 m
             // deep and 2 m high: 2 x cos 14° + 1.414 x sin 14° = 2.28.
-            float horizontal = h * Mathf.Cos(tilt) + faceDepth * Mathf.Sin(tilt);
+            float seenHeight = h * Mathf.Cos(tilt) + diagonal * Mathf.Sin(tilt);
 
             float tanHalf = Mathf.Tan(VerticalFov * 0.5f * Mathf.Deg2Rad);
             // tan 17.5° = 0.315. Widened by 420 / 300, it becomes 0.441.
             float tanHalfWide = tanHalf * (PictureWidth / PictureHeight);
 
-            float byHeight = horizontal * 0.5f / tanHalf;
-            float byWidth = faceDepth * 0.5f / tanHalfWide;
+            float byHeight = seenHeight * 0.5f / tanHalf;
+            float byWidth = diagonal * 0.5f / tanHalfWide;
 
             // For the same box, the height needs 2.28 x 0.5 / 0.315 = 3.62 and the width needs
             // 1.414 x 0.5 / 0.441 = 1.60. That gives 3.62 x 1.2 = 4.34 m, which Frame then grows

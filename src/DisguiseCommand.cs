@@ -480,15 +480,15 @@ namespace Disguise
 
             // The match ignores case, but the stored value is always the exact spelling "Creature"
             // or "Player".
-            if (string.Equals(argument, "Creature", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(argument, DisguiseConfig.WeaponsCreature, StringComparison.OrdinalIgnoreCase))
             {
-                DisguiseConfig.ConfigWhoseWeapons.Value = "Creature";
+                DisguiseConfig.ConfigWhoseWeapons.Value = DisguiseConfig.WeaponsCreature;
                 Say(ctx,
                     "[Disguise] Whose weapons = creature: a humanoid costume is held with the weapon it is born with, and yours stay hidden from the machines running no DLL of this mod.");
             }
-            else if (string.Equals(argument, "Player", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(argument, DisguiseConfig.WeaponsPlayer, StringComparison.OrdinalIgnoreCase))
             {
-                DisguiseConfig.ConfigWhoseWeapons.Value = "Player";
+                DisguiseConfig.ConfigWhoseWeapons.Value = DisguiseConfig.WeaponsPlayer;
                 Say(ctx,
                     "[Disguise] Whose weapons = player: the costume is held with the ones you carry - your own items are what every machine draws on it now.");
             }
@@ -688,9 +688,9 @@ namespace Disguise
         {
             // ToLowerInvariant keeps the comparison independent of the current culture's casing
             // rules.
-            string a = argument.ToLowerInvariant();
-            if (a == "on" || a == "true" || a == "1" || a == "enable") { value = true; return true; }
-            if (a == "off" || a == "false" || a == "0" || a == "disable") { value = false; return true; }
+            string word = argument.ToLowerInvariant();
+            if (word == "on" || word == "true" || word == "1" || word == "enable") { value = true; return true; }
+            if (word == "off" || word == "false" || word == "0" || word == "disable") { value = false; return true; }
             value = false;
             return false;
         }
@@ -765,9 +765,9 @@ namespace Disguise
         /// <summary>The words that switch the fake map position off.</summary>
         private static bool IsOffArgument(string value)
         {
-            string a = value.ToLowerInvariant();
+            string word = value.ToLowerInvariant();
             // "off", "clear", "none" and "disable" in any casing clear the fake position.
-            return a == "off" || a == "clear" || a == "none" || a == "disable";
+            return word == "off" || word == "clear" || word == "none" || word == "disable";
         }
 
         /// <summary>
@@ -792,7 +792,7 @@ namespace Disguise
             // Only whole numbers pass: "2.5" fails, and so does a number too large for an int.
             if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out level)) return false;
             // In-range clamping: "12" becomes 9, while "0" and "-3" become 1.
-            level = Mathf.Clamp(level, 1, 9);
+            level = Mathf.Clamp(level, DisguiseConfig.LevelMin, DisguiseConfig.LevelMax);
             return true;
         }
 

@@ -286,18 +286,17 @@ namespace Disguise
                     // A lean is fitted only when ground lies within GroundBand of the feet either
                     // way and the prefab is not in s_upright. Otherwise Fit is passed true and the
                     // normal stays upright.
-                    bool upright = Mathf.Abs(groundDelta) <= GroundBand && !s_upright.Contains(prefabHash);
-                    reference = Fit(position, footprint.y, height, !upright, out normal);
+                    bool leans = Mathf.Abs(groundDelta) <= GroundBand && !s_upright.Contains(prefabHash);
+                    reference = Fit(position, footprint.y, height, !leans, out normal);
                 }
             }
 
             // Rise only ever raises, and by at most MaxFootprintRise.
-            float rise0 = Mathf.Clamp(reference - position.y, 0f, MaxFootprintRise);
-            rise = rise0;
+            rise = Mathf.Clamp(reference - position.y, 0f, MaxFootprintRise);
             // A leaned copy's depth below its origin shrinks vertically by the cosine of the lean,
             // which is normal.y.
-            float grow = Mathf.Max(0f, -footprint.x * normal.y);
-            lift = (grow > MaxLift ? MaxLift : grow) + rise0 + Clearance;
+            float depth = Mathf.Max(0f, -footprint.x * normal.y);
+            lift = (depth > MaxLift ? MaxLift : depth) + rise + Clearance;
         }
 
         /// <summary>
@@ -497,16 +496,16 @@ namespace Disguise
             }
 
             // Starting from height keeps the result at or above the centre ground.
-            float lowest = height;
+            float highest = height;
             for (int i = 0; i < RingSamples; i++)
             {
                 float h = s_sampleH[i] - (s_sampleX[i] * slopeX + s_sampleZ[i] * slopeZ);
-                if (h > lowest)
+                if (h > highest)
                 {
-                    lowest = h;
+                    highest = h;
                 }
             }
-            return lowest;
+            return highest;
         }
 
         // ---- footprint ------------------------------------------------------------------
@@ -625,10 +624,10 @@ namespace Disguise
                     // Spheres and capsules count for depth but never widen the flat footprint.
                     if (flat)
                     {
-                        float out1 = Reach(toThisSpace, centre, half);
-                        if (out1 > reach)
+                        float flatReach = Reach(toThisSpace, centre, half);
+                        if (flatReach > reach)
                         {
-                            reach = out1;
+                            reach = flatReach;
                         }
                     }
                 }
@@ -709,10 +708,10 @@ namespace Disguise
             float lowest = float.MaxValue;
             for (int i = 0; i < 8; i++)
             {
-                Vector3 local0 = local.MultiplyPoint3x4(Corner(centre, half, i));
-                if (local0.y < lowest)
+                Vector3 corner = local.MultiplyPoint3x4(Corner(centre, half, i));
+                if (corner.y < lowest)
                 {
-                    lowest = local0.y;
+                    lowest = corner.y;
                 }
             }
 
@@ -725,8 +724,8 @@ namespace Disguise
             float reach = 0f;
             for (int i = 0; i < 8; i++)
             {
-                Vector3 local0 = local.MultiplyPoint3x4(Corner(centre, half, i));
-                float outward = Mathf.Sqrt(local0.x * local0.x + local0.z * local0.z);
+                Vector3 corner = local.MultiplyPoint3x4(Corner(centre, half, i));
+                float outward = Mathf.Sqrt(corner.x * corner.x + corner.z * corner.z);
                 if (outward > reach)
                 {
                     reach = outward;
