@@ -103,7 +103,7 @@ namespace Disguise
                 // from it. LocalWeaponHash is zero in that case, so nothing is forced.
                 Gear gear = Compute(prefab, seed, LocalWeaponHash(prefab));
                 int look = Options();
-                bool naked = (look & LookNoWeapons) != 0;
+                bool weaponsOff = (look & LookNoWeapons) != 0;
                 // Dress reads the raw options rather than Look, so armor stays on here even for a
                 // donor whose lists are empty. Such a Gear carries zero hashes.
                 bool armor = (look & LookArmor) != 0 && gear != null;
@@ -114,11 +114,11 @@ namespace Disguise
                 {
                     return;
                 }
-                Write(visEquipment, gear, armor, playerWeapons, naked);
+                Write(visEquipment, gear, armor, playerWeapons, weaponsOff);
                 if (DisguiseConfig.ConfigLogs.Value && gear != null)
                 {
                     Disguise.LogInfo("Gear: " + prefab.name + " (seed " + seed + ") -> "
-                        + (naked ? "no weapon, "
+                        + (weaponsOff ? "no weapon, "
                         : playerWeapons ? "hands of the player, "
                         : "right " + gear.Right + " (q" + gear.RightQuality + "), left " + gear.Left + ", ")
                         + (armor
@@ -155,8 +155,7 @@ namespace Disguise
             Random.InitState(seed != 0 ? seed : prefab.name.GetStableHashCode());
             try
             {
-                GameObject[] base1 = Read<GameObject[]>(GameAccess.s_defaultItemsField, humanoid);
-                GiveAll(gear, base1);
+                GiveAll(gear, Read<GameObject[]>(GameAccess.s_defaultItemsField, humanoid));
                 GiveOne(gear, Read<GameObject[]>(GameAccess.s_randomShieldField, humanoid));
                 GiveOne(gear, Read<GameObject[]>(GameAccess.s_randomWeaponField, humanoid));
                 GiveOne(gear, Read<GameObject[]>(GameAccess.s_randomArmorField, humanoid));
@@ -303,9 +302,9 @@ namespace Disguise
         private static readonly Dictionary<string, List<string>> s_weapons = new Dictionary<string, List<string>>(StringComparer.Ordinal);
         private static void Take(Component humanoid, FieldInfo field, HashSet<string> seen, List<string> into)
         {
-            foreach (GameObject gameObject2 in Read<GameObject[]>(field, humanoid) ?? Array.Empty<GameObject>())
+            foreach (GameObject prefab in Read<GameObject[]>(field, humanoid) ?? Array.Empty<GameObject>())
             {
-                Take(gameObject2, seen, into);
+                Take(prefab, seen, into);
             }
         }
 
@@ -393,10 +392,10 @@ namespace Disguise
         private static bool DrawnInHand(GameObject item)
         {
             // Only direct children are checked, by exact ordinal name.
-            Transform items = item.transform;
-            for (int i = 0; i < items.childCount; i++)
+            Transform itemTransform = item.transform;
+            for (int i = 0; i < itemTransform.childCount; i++)
             {
-                string part = items.GetChild(i).gameObject.name;
+                string part = itemTransform.GetChild(i).gameObject.name;
                 if (string.Equals(part, "attach", StringComparison.Ordinal))
                 {
                     return true;
@@ -413,10 +412,10 @@ namespace Disguise
         {
             // The prefix is case-sensitive and the "hand" match is not, so "attach_LeftHand"
             // qualifies and "Attach_hand" does not.
-            Transform items = item.transform;
-            for (int i = 0; i < items.childCount; i++)
+            Transform itemTransform = item.transform;
+            for (int i = 0; i < itemTransform.childCount; i++)
             {
-                string part = items.GetChild(i).gameObject.name;
+                string part = itemTransform.GetChild(i).gameObject.name;
                 if (part.StartsWith("attach_", StringComparison.Ordinal) && part.IndexOf("hand", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     return true;

@@ -63,7 +63,7 @@ internal static class GuiStatus
         s_written = false;
         GameObject label = GuiWindow.Label(
             gui, Hint, parent, new Vector2(0.5f, 0f), new Vector2(0f, StatusY),
-            gui.AveriaSerif, 16, gui.ValheimBeige, 880f, StatusHeight);
+            gui.AveriaSerif, 16, gui.ValheimBeige, GuiMetrics.LineWidth, StatusHeight);
         s_line = label.GetComponent<Text>();
         GuiHelp.Watch(label, "The answer of the last command button - the \"click a row\" hint while none has been pressed yet, and the notes a command goes on printing after its headline stay in the console.");
     }
@@ -143,8 +143,8 @@ internal static class GuiPreview
         // The anchor is the parent's top middle and the pivot is top-left, so (x, y) places the
         // picture's top-left corner relative to that point.
         frameRect.pivot = new Vector2(0f, 1f);
-        frameRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, 420f);
-        frameRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 300f);
+        frameRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, CreaturePreview.PictureWidth);
+        frameRect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, CreaturePreview.PictureHeight);
         frameRect.anchoredPosition = new Vector2(x, y);
         RawImage image = frame.GetComponent<RawImage>();
         image.raycastTarget = true;

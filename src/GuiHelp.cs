@@ -25,7 +25,7 @@ namespace Disguise
             GUIManager gui = GUIManager.Instance;
             s_owner = null;
             // The line is anchored at the panel's bottom centre, 43 up, and 880 wide.
-            Text line = GuiWindow.Label(gui, Idle, parent, new Vector2(0.5f, 0f), new Vector2(0f, GuiHelp.HelpY), gui.AveriaSerif, GuiHelp.HelpFontSize, gui.ValheimBeige, 880f, HelpHeight).GetComponent<Text>();
+            Text line = GuiWindow.Label(gui, Idle, parent, new Vector2(0.5f, 0f), new Vector2(0f, GuiHelp.HelpY), gui.AveriaSerif, GuiHelp.HelpFontSize, gui.ValheimBeige, GuiMetrics.LineWidth, HelpHeight).GetComponent<Text>();
             if (line != null)
             {
                 line.resizeTextForBestFit = true;

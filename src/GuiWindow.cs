@@ -167,7 +167,7 @@ namespace Disguise
             GuiHelp.Watch(chord, "The keys that call this window back and send it away - read from the config at every open, \"Not set\" while the chord is empty.");
 
             // ----- state readout -----
-            GameObject stateObject = Label(gui, DescribeState(), panel.transform, new Vector2(0.5f, 1f), new Vector2(0f, StateY), gui.AveriaSerif, 20, gui.ValheimBeige, 880f, 40f);
+            GameObject stateObject = Label(gui, DescribeState(), panel.transform, new Vector2(0.5f, 1f), new Vector2(0f, StateY), gui.AveriaSerif, 20, gui.ValheimBeige, GuiMetrics.LineWidth, GuiMetrics.RowHeight);
             Text stateText = stateObject.GetComponent<Text>();
             if (stateText != null)
             {
@@ -268,8 +268,8 @@ namespace Disguise
         private static void WeaponsRow(GUIManager gui, Transform parent)
         {
             float cursor = 495f;
-            // The box's left edge. After BuildBox, cursor - listX is the box's width.
-            float listX = cursor;
+            // The box's left edge. After BuildBox, cursor - boxX is the box's width.
+            float boxX = cursor;
             s_weaponsApplied = DisguiseConfig.ConfigShowWeapons.Value;
             s_weapons = GuiCategories.BuildBox(parent, ref cursor, WeaponsY,
                 "Show weapons", WeaponsBoxHelp, s_weaponsApplied, on =>
@@ -282,7 +282,7 @@ namespace Disguise
             // The list takes what is left of the 420-pixel row after the box.
             float listWidth = Mathf.Max(
                 WeaponsListMinWidth,
-                420f - (cursor - listX));
+                420f - (cursor - boxX));
             GameObject whoseObject = gui.CreateDropDown(
                 parent,
                 new Vector2(0f, 1f),
@@ -470,10 +470,10 @@ namespace Disguise
 
             Vector2 position = panel.position;
             Rect bounds = panel.rect;
-            Vector2 half = panel.lossyScale;
+            Vector2 scale = panel.lossyScale;
             // Half the panel's size in screen pixels, after scaling.
-            float halfWidth = bounds.width * 0.5f * half.x;
-            float halfHeight = bounds.height * 0.5f * half.y;
+            float halfWidth = bounds.width * 0.5f * scale.x;
+            float halfHeight = bounds.height * 0.5f * scale.y;
             // Keep the centre at least half a panel from each screen edge. For example, a 940-wide
             // panel at scale 1 keeps x between 470 and Screen.width - 470.
             Vector2 clamped = new(
@@ -517,16 +517,16 @@ namespace Disguise
             Button b = button.GetComponent<Button>();
             if (b != null)
                 b.onClick.AddListener(onClick);
-            Text label1 = button.GetComponentInChildren<Text>();
-            if (label1 != null)
+            Text labelText = button.GetComponentInChildren<Text>();
+            if (labelText != null)
             {
-                label1.resizeTextForBestFit = true;
+                labelText.resizeTextForBestFit = true;
                 // The ceiling is the button's own font size, so best fit only shrinks a long
                 // label, down to 10.
-                label1.resizeTextMaxSize = label1.fontSize;
-                label1.resizeTextMinSize = 10;
+                labelText.resizeTextMaxSize = labelText.fontSize;
+                labelText.resizeTextMinSize = 10;
             }
-            return label1;
+            return labelText;
         }
 
         // ----------------------------------------------------------------------
@@ -641,9 +641,9 @@ namespace Disguise
             // Levels run from 1 to 9: [-] works above 1, [+] below 9. A level outside that range
             // disables only one side.
             if (down != null)
-                down.interactable = level > 1;
+                down.interactable = level > DisguiseConfig.LevelMin;
             if (up != null)
-                up.interactable = level < 9;
+                up.interactable = level < DisguiseConfig.LevelMax;
         }
 
         // ----------------------------------------------------------------------
