@@ -163,9 +163,9 @@ namespace Disguise
                 return false;
             }
 
-            string swingNamedBy = weapon.m_shared.m_secondaryAttack.m_attackAnimation;
+            string secondaryAnimation = weapon.m_shared.m_secondaryAttack.m_attackAnimation;
 
-            if (string.IsNullOrEmpty(swingNamedBy))
+            if (string.IsNullOrEmpty(secondaryAnimation))
             {
                 return false;
             }
@@ -173,7 +173,7 @@ namespace Disguise
             // A secondary that shares the primary's animation cannot be told
             // apart from it.
             if (weapon.HavePrimaryAttack()
-                && weapon.m_shared.m_attack.m_attackAnimation == swingNamedBy)
+                && weapon.m_shared.m_attack.m_attackAnimation == secondaryAnimation)
             {
                 return false;
             }
@@ -190,8 +190,8 @@ namespace Disguise
 
             // The stem must equal the whole animation name, with case counting. "swing3" matches
             // "swing", but "swingfast2" does not.
-            return stem == swingNamedBy.Length
-                   && string.CompareOrdinal(name, 0, swingNamedBy, 0, stem) == 0;
+            return stem == secondaryAnimation.Length
+                   && string.CompareOrdinal(name, 0, secondaryAnimation, 0, stem) == 0;
         }
 
         private static void ReadCreatureTriggers(int hash)

@@ -64,7 +64,7 @@ namespace Disguise
         /// The applied state of every checkbox, in the order of s_toggles - what the list is known
         /// to be filtered by, so Sync acts only on a change.
         /// </summary>
-        private static readonly bool[] s_applied = new bool[8];
+        private static readonly bool[] s_applied = new bool[BoxCount];
 
         /// <summary>The favorites setting last applied, to notice that it changed.</summary>
         private static string s_appliedFavorites = string.Empty;

@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 namespace Disguise
 {
     /// <summary>
-    /// The prefab list: one row per spawnable name, a filter box above it and a clear button beside the box. The rows the step shows are built up front, the rest only when the step
+    /// The prefab list: one row per spawnable name, a filter box above it and a clear button beside the box. The rows the category boxes show are built up front, the rest only when the boxes
     /// first shows them (EnsureShownRows). Choosing a row applies that creature with the source "gui".
     /// </summary>
     internal static class GuiCreatureList
@@ -157,7 +157,7 @@ namespace Disguise
             }
             float catalogMs = (Time.realtimeSinceStartup - catalogStart) * 1000f;
 
-            // Only the rows the step shows are built now - the others stay empty slots until EnsureShownRows needs them.
+            // Only the rows the category boxes show are built now - the others stay empty slots until EnsureShownRows needs them.
             float rowsStart = Time.realtimeSinceStartup;
             int builtRows = 0;
             for (int i = 0; i < s_names.Count; i++)
@@ -186,7 +186,7 @@ namespace Disguise
                 noMatch.SetActive(true);   // the stock message borrowed for the catalog-unavailable case
             }
             // With no rows, shown stays 0, so the label switched on above stays on. Otherwise this
-            // hides the rows the step shows that the empty query would not, and paints the
+            // hides the rows the category boxes show that the empty query would not, and paints the
             // highlight.
             SetFilter(string.Empty, false);
 
@@ -244,7 +244,7 @@ namespace Disguise
         }
 
         /// <summary>
-        /// Builds the rows the step shows but which do not exist yet - a filter hides rows instead of dropping them, so what it wakes has been built already. Each one goes in
+        /// Builds the rows the category boxes show but which do not exist yet - a filter hides rows instead of dropping them, so what it wakes has been built already. Each one goes in
         /// before the already built rows after its own position, which is what keeps the list in catalogue order.
         /// </summary>
         private static void EnsureShownRows()
@@ -268,7 +268,7 @@ namespace Disguise
                 if (!GuiCategories.ShowRow(s_names[i], s_kinds[i]))
                 {
                     // Its slot stays null and does not count toward position.
-                    continue;   // a row the step does not show stays unbuilt
+                    continue;   // a row the category boxes do not show stays unbuilt
                 }
                 GameObject row = CreateRow(s_names[i], content, s_rowWidth);
                 row.transform.SetSiblingIndex(position);
@@ -376,11 +376,11 @@ namespace Disguise
         }
 
         /// <summary>
-        /// Shows exactly the built rows the step shows whose name contains the text (case-insensitive), reports whether any row is left, and - when asked - returns the scroll to its top.
+        /// Shows exactly the built rows the category boxes show whose name contains the text (case-insensitive), reports whether any row is left, and - when asked - returns the scroll to its top.
         /// </summary>
         private static void SetFilter(string text, bool backToTop)
         {
-            // A query of spaces alone counts as empty and shows every row the step allows.
+            // A query of spaces alone counts as empty and shows every row the category boxes allow.
             string query = (text ?? string.Empty).Trim();
             int shown = 0;
             for (int i = 0; i < s_rows.Count; i++)
@@ -392,7 +392,7 @@ namespace Disguise
                     // build them first.
                     continue;
                 }
-                // The step is asked again because a built row can belong to a kind the step has
+                // The category boxes are asked again because a built row can belong to a kind they have
                 // since hidden.
                 bool match = GuiCategories.ShowRow(s_names[i], s_kinds[i]) && (query.Length == 0 || s_names[i].IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
                 // The row is written only when its state changes.
@@ -424,7 +424,7 @@ namespace Disguise
         /// </summary>
         internal static void RefilterInPlace()
         {
-            // Rows the step now shows are built first, so SetFilter can count them and show them.
+            // Rows the category boxes now show are built first, so SetFilter can count them and show them.
             EnsureShownRows();
             InputField filter = s_filter;
             SetFilter(filter != null ? filter.text : string.Empty, false);
