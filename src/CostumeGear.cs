@@ -21,7 +21,11 @@ internal static class CostumeGear
 
     // What each slot holds, in switch order: head, chest, legs, shoulder, left, right,
     // utility, trinket.
-    private static readonly int[] s_rows = { 0, 1, 2, 3, 4, 5, 8, 9 };
+    private static readonly int[] s_rows =
+    {
+        EquipmentMask.RowHelmet, EquipmentMask.RowChest, EquipmentMask.RowLegs, EquipmentMask.RowCape,
+        EquipmentMask.RowLeft, EquipmentMask.RowRight, EquipmentMask.RowUtility, EquipmentMask.RowTrinket,
+    };
 
     /// <summary>
     /// Each row can swap both its override key and its vanilla key, plus one mask write at the end:
@@ -83,8 +87,8 @@ internal static class CostumeGear
     private static int Published(ZDO zdo)
     {
         // -1 means nothing is published, so the local choice is used instead.
-        int relpub = zdo.GetInt(CdGearKey, -1);
-        return relpub >= 0 ? relpub : Choice();
+        int published = zdo.GetInt(CdGearKey, -1);
+        return published >= 0 ? published : Choice();
     }
 
     internal static void OnSettingChanged()
@@ -111,10 +115,10 @@ internal static class CostumeGear
             return false;
         }
 
-        int rel = Published(zdo);
-        bool armor = (rel & GearArmor) != 0;
-        bool wield = (rel & GearPlayerWeapons) != 0;
-        bool off = (rel & GearWeaponsOff) != 0;
+        int choice = Published(zdo);
+        bool armor = (choice & GearArmor) != 0;
+        bool wield = (choice & GearPlayerWeapons) != 0;
+        bool off = (choice & GearWeaponsOff) != 0;
 
         s_activeZdo = zdo;
         bool wrote = false;
@@ -124,21 +128,21 @@ internal static class CostumeGear
         {
             for (int i = 0; i < s_rows.Length; i++)
             {
-                int position = s_rows[i];
+                int row = s_rows[i];
                 // Rows 4 and 5 are the hands. With player weapons they keep the wearer's own
                 // items.
-                bool weapon = position == 4 || position == 5;
+                bool weapon = row == EquipmentMask.RowLeft || row == EquipmentMask.RowRight;
                 if (weapon && wield)
                 {
                     continue;
                 }
 
-                int vanillaKey = EquipmentMask.s_vanillaKeys[position];
+                int vanillaKey = EquipmentMask.s_vanillaKeys[row];
                 int saved = zdo.GetInt(vanillaKey, 0);
                 int want;
                 // The utility row follows the weapon rule instead of the armour rule when the
                 // layout wields it.
-                if (weapon || position == 8 && layout.UtilityWielded)
+                if (weapon || row == EquipmentMask.RowUtility && layout.UtilityWielded)
                 {
                     want = off ? 0 : Value(layout, i);
                 }
@@ -155,10 +159,10 @@ internal static class CostumeGear
                 // The first time a row changes, its real value goes to the override key and the
                 // row's bit is set in the mask. A row already marked keeps its existing override
                 // key.
-                if ((mask & 1 << position) == 0)
+                if ((mask & 1 << row) == 0)
                 {
-                    Swap(zdo, EquipmentMask.s_overrideKeys[position], saved);
-                    mask |= 1 << position;
+                    Swap(zdo, EquipmentMask.s_overrideKeys[row], saved);
+                    mask |= 1 << row;
                 }
 
                 Swap(zdo, vanillaKey, want);
@@ -261,7 +265,7 @@ internal static class CostumeGear
     /// Takes the index into s_rows, not the row itself: 6 is utility (row 8) and 7 is trinket (row
     /// 9).
     /// </summary>
-    private static int Value(GearSkin.Gear gear, int position) => position switch
+    private static int Value(GearSkin.Gear gear, int index) => index switch
     {
         0 => gear.Helmet,
         1 => gear.Chest,

@@ -183,10 +183,10 @@ namespace Disguise
 
                 ZDO localZdo = GameAccess.GetLocalPlayerZDO();
                 // Level and observer refresh are handled only for the local player's own ZDO.
-                bool localDisguised = localZdo != null && localZdo.m_uid == zdo.m_uid;
+                bool isLocalPlayer = localZdo != null && localZdo.m_uid == zdo.m_uid;
 
                 bool levelChanged = false;
-                if (localDisguised)
+                if (isLocalPlayer)
                 {
                     // A disguise takes the configured creature level; undisguising sets back level 1.
                     if (desired != playerHash)
@@ -208,7 +208,7 @@ namespace Disguise
                 if (current == desired)
                 {
                     // A level-only change still needs an observer refresh.
-                    if (localDisguised && levelChanged)
+                    if (isLocalPlayer && levelChanged)
                         ObserverRefresh.StartObserverRefresh(zdo, false);
                     return;
                 }
@@ -216,7 +216,7 @@ namespace Disguise
                 zdo.SetPrefab(desired);
                 Disguise.LogInfo($"[{reason}] ZDO {zdo.m_uid}: prefab {PrefabResolver.PrefabName(current)} -> {PrefabResolver.PrefabName(desired)}");
 
-                if (localDisguised)
+                if (isLocalPlayer)
                     ObserverRefresh.StartObserverRefresh(zdo, false);
             }
             catch (Exception e)
