@@ -33,9 +33,9 @@ internal static class AllyView
         }
 
         int want = BuildRelation();
-        if (zdo.GetInt("cd_rel", -1) != want)
+        if (zdo.GetInt(Disguise.RelationKey, -1) != want)
         {
-            zdo.Set("cd_rel", want);
+            zdo.Set(Disguise.RelationKey, want);
         }
     }
 
@@ -48,7 +48,7 @@ internal static class AllyView
     {
         // -1 means nothing is published yet, so the local setting decides. Any published nonzero
         // value counts as 1.
-        int published = zdo.GetInt("cd_rel", -1);
+        int published = zdo.GetInt(Disguise.RelationKey, -1);
         if (published >= 0)
         {
             return published != 0 ? 1 : 0;

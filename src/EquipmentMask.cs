@@ -126,9 +126,9 @@ namespace Disguise
             int mask = BuildMask();
             // The -1 default makes sure a mask of 0 is still written the first time, and later
             // calls with an unchanged mask write nothing.
-            if (zdo.GetInt("cd_hide", -1) != mask)
+            if (zdo.GetInt(Disguise.HideKey, -1) != mask)
             {
-                zdo.Set("cd_hide", mask);
+                zdo.Set(Disguise.HideKey, mask);
             }
         }
 
@@ -137,7 +137,7 @@ namespace Disguise
         /// </summary>
         private static int OwnerMask(ZDO zdo)
         {
-            return zdo.GetInt("cd_hide", -1);
+            return zdo.GetInt(Disguise.HideKey, -1);
         }
 
         /// <summary>

@@ -48,16 +48,16 @@ namespace Disguise
             }
 
             int enabled = s_fake.HasValue ? 1 : 0;
-            if (zdo.GetInt("cd_fake", 0) != enabled)
+            if (zdo.GetInt(Disguise.FakeKey, 0) != enabled)
             {
-                zdo.Set("cd_fake", enabled);
+                zdo.Set(Disguise.FakeKey, enabled);
             }
 
             // Clear() stops writing cd_fpos, so the last position stays on the ZDO. Only cd_fake =
             // 0 stops other maps from using it.
             if (s_fake is Vector3 position)
             {
-                zdo.Set("cd_fpos", position);
+                zdo.Set(Disguise.FakePositionKey, position);
             }
         }
 
@@ -88,13 +88,13 @@ namespace Disguise
                 }
 
                 ZDO zdo = ZDOMan.instance.GetZDO(player.m_characterID);
-                if (zdo == null || !zdo.IsValid() || zdo.GetInt("cd_fake", 0) != 1)
+                if (zdo == null || !zdo.IsValid() || zdo.GetInt(Disguise.FakeKey, 0) != 1)
                 {
                     continue;
                 }
 
                 // If cd_fpos is missing, the real position is used, so the entry is unchanged.
-                Vector3 fake = zdo.GetVec3("cd_fpos", player.m_position);
+                Vector3 fake = zdo.GetVec3(Disguise.FakePositionKey, player.m_position);
                 s_swapped.Add(i);
                 s_saved.Add(player.m_position);
                 player.m_position = fake;

@@ -226,12 +226,12 @@ namespace Disguise
 
             // Published in hundredths of a metre: 2 m gives 200.
             int wanted = Mathf.RoundToInt(s_height * MaxHeight);
-            if (zdo.GetInt("cd_fly", 0) == wanted)
+            if (zdo.GetInt(Disguise.FlyKey, 0) == wanted)
             {
                 return;
             }
 
-            zdo.Set("cd_fly", wanted);
+            zdo.Set(Disguise.FlyKey, wanted);
         }
 
         /// <summary>Brackets the server's position send.</summary>
@@ -265,7 +265,7 @@ namespace Disguise
                     return;
                 }
 
-                int height = zdo.GetInt("cd_fly", 0);
+                int height = zdo.GetInt(Disguise.FlyKey, 0);
                 if (height <= 0)
                 {
                     return;

@@ -184,7 +184,7 @@ namespace Disguise
                     ZDO refreshZdo = s_refreshZdo;
                     DisarmObserverRefresh();   // relay off either way
                     // The warning is logged only when RemoveInt reports that a value was removed.
-                    if (refreshZdo != null && refreshZdo.IsValid() && refreshZdo.RemoveInt("cd_refresh"))
+                    if (refreshZdo != null && refreshZdo.IsValid() && refreshZdo.RemoveInt(Disguise.RefreshKey))
                         Disguise.LogWarning(string.Format(
                             "Observer refresh flag still set after {0:0} s on ZDO {1} "
                           + "(owner never cleared it): fake position relay stopped.",

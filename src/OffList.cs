@@ -33,8 +33,8 @@ namespace Disguise
             if (zdo == null || !zdo.IsValid()) return;
             // The ZDO is written only when the value differs, so an unchanged tick writes nothing.
             int want = DisguiseConfig.ConfigHideFromPlayerList.Value ? 1 : 0;
-            if (zdo.GetInt("cd_offlist", 0) != want)
-                zdo.Set("cd_offlist", want);
+            if (zdo.GetInt(Disguise.HideListKey, 0) != want)
+                zdo.Set(Disguise.HideListKey, want);
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace Disguise
                 ZNet.PlayerInfo entry = players[i];
                 ZDO zdo = ZDOMan.instance.GetZDO(entry.m_characterID);
                 if (zdo == null || !zdo.IsValid()) continue;
-                if (zdo.GetInt("cd_offlist", 0) != 1) continue;
+                if (zdo.GetInt(Disguise.HideListKey, 0) != 1) continue;
                 s_removed.Add(i);
                 s_saved.Add(entry);
                 players.RemoveAt(i);

@@ -322,7 +322,7 @@ namespace Disguise
                 if (ZNetScene.instance == null || __instance == null || !__instance.IsValid()) return;
                 // Drops any refresh flag that came back from a save, so a loaded body never starts
                 // out relayed.
-                __instance.RemoveInt("cd_refresh");
+                __instance.RemoveInt(Disguise.RefreshKey);
                 if (DisguiseApplier.HasMarker(__instance))
                 {
                     DisguiseApplier.ApplyTo(__instance, "load");

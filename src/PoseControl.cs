@@ -73,12 +73,12 @@ internal static class PoseControl
         ZDO zdo = GameAccess.GetLocalPlayerZDO();
         if (zdo == null || !zdo.IsValid())
             return;
-        SetIfChanged(zdo, "cd_ox", Mathf.RoundToInt(s_offset.x * Precision));
-        SetIfChanged(zdo, "cd_oy", Mathf.RoundToInt(s_offset.y * Precision));
-        SetIfChanged(zdo, "cd_oz", Mathf.RoundToInt(s_offset.z * Precision));
-        SetIfChanged(zdo, "cd_rx", Mathf.RoundToInt(s_euler.x * Precision));
-        SetIfChanged(zdo, "cd_ry", Mathf.RoundToInt(s_euler.y * Precision));
-        SetIfChanged(zdo, "cd_rz", Mathf.RoundToInt(s_euler.z * Precision));
+        SetIfChanged(zdo, Disguise.OffsetXKey, Mathf.RoundToInt(s_offset.x * Precision));
+        SetIfChanged(zdo, Disguise.OffsetYKey, Mathf.RoundToInt(s_offset.y * Precision));
+        SetIfChanged(zdo, Disguise.OffsetZKey, Mathf.RoundToInt(s_offset.z * Precision));
+        SetIfChanged(zdo, Disguise.RotationXKey, Mathf.RoundToInt(s_euler.x * Precision));
+        SetIfChanged(zdo, Disguise.RotationYKey, Mathf.RoundToInt(s_euler.y * Precision));
+        SetIfChanged(zdo, Disguise.RotationZKey, Mathf.RoundToInt(s_euler.z * Precision));
     }
 
     private static void SetIfChanged(ZDO zdo, string key, int value)
@@ -116,9 +116,9 @@ internal static class PoseControl
             if (zdo.GetPrefab() == PrefabResolver.PlayerPrefabHash
                 || ObserverRefresh.s_refreshZdo == zdo)
                 return;
-            int offsetX = zdo.GetInt("cd_ox", 0);
-            int offsetY = zdo.GetInt("cd_oy", 0);
-            int offsetZ = zdo.GetInt("cd_oz", 0);
+            int offsetX = zdo.GetInt(Disguise.OffsetXKey, 0);
+            int offsetY = zdo.GetInt(Disguise.OffsetYKey, 0);
+            int offsetZ = zdo.GetInt(Disguise.OffsetZKey, 0);
             if (offsetX == 0 && offsetY == 0 && offsetZ == 0)
                 return;
             // Each axis adds its stored hundredths back as units. For example, 150 adds 1.5.
@@ -151,9 +151,9 @@ internal static class PoseControl
             return false;
         if (zdo.GetPrefab() == PrefabResolver.PlayerPrefabHash)
             return false;
-        int turnX = zdo.GetInt("cd_rx", 0);
-        int turnY = zdo.GetInt("cd_ry", 0);
-        int turnZ = zdo.GetInt("cd_rz", 0);
+        int turnX = zdo.GetInt(Disguise.RotationXKey, 0);
+        int turnY = zdo.GetInt(Disguise.RotationYKey, 0);
+        int turnZ = zdo.GetInt(Disguise.RotationZKey, 0);
         if (turnX == 0 && turnY == 0 && turnZ == 0)
             return false;
         // This is the ZDO's raw stored rotation, reached through the reflected field.

@@ -258,7 +258,7 @@ internal static class PrefabResolver
         get
         {
             if (s_markerHash == 0)
-                s_markerHash = "cd_disguise".GetStableHashCode();
+                s_markerHash = Disguise.MarkerKey.GetStableHashCode();
             return s_markerHash;
         }
     }
@@ -268,7 +268,7 @@ internal static class PrefabResolver
         get
         {
             if (s_refreshHash == 0)
-                s_refreshHash = "cd_refresh".GetStableHashCode();
+                s_refreshHash = Disguise.RefreshKey.GetStableHashCode();
             return s_refreshHash;
         }
     }
