@@ -15,12 +15,12 @@ internal static class CreatureAttacks
     private sealed class Candidate
     {
         internal bool Secondary;
-        internal bool Alerts;
+        internal bool Projectile;
         internal float Interval;
         internal int First;
     }
 
-    internal static (string? Primary, string? Secondary, string? Establishing) Read(int prefabHash, HashSet<string> triggers)
+    internal static (string? Primary, string? Secondary, string? Block) Read(int prefabHash, HashSet<string> triggers)
     {
         // An empty trigger set can match nothing.
         if (triggers.Count == 0)
@@ -71,17 +71,17 @@ internal static class CreatureAttacks
         {
             int bySecondary = a.Candidate.Secondary.CompareTo(b.Candidate.Secondary);
             if (bySecondary != 0) return bySecondary;
-            int byAlerts = a.Candidate.Alerts.CompareTo(b.Candidate.Alerts);
-            if (byAlerts != 0) return byAlerts;
+            int byProjectile = a.Candidate.Projectile.CompareTo(b.Candidate.Projectile);
+            if (byProjectile != 0) return byProjectile;
             int byInterval = a.Candidate.Interval.CompareTo(b.Candidate.Interval);
             return byInterval != 0 ? byInterval : a.Candidate.First.CompareTo(b.Candidate.First);
         });
         string primary = ranked[0].Name;
 
-        List<(string Name, Candidate Candidate)> byEarliest = new List<(string Name, Candidate Candidate)>(ranked);
+        List<(string Name, Candidate Candidate)> secondaryRanked = new List<(string Name, Candidate Candidate)>(ranked);
         // Secondary attacks come first, then the longest interval, then first seen. The first name
         // other than primary becomes secondary. With a single candidate, secondary stays null.
-        byEarliest.Sort((a, b) =>
+        secondaryRanked.Sort((a, b) =>
         {
             int bySecondary = b.Candidate.Secondary.CompareTo(a.Candidate.Secondary);
             if (bySecondary != 0) return bySecondary;
@@ -89,7 +89,7 @@ internal static class CreatureAttacks
             return byInterval != 0 ? byInterval : a.Candidate.First.CompareTo(b.Candidate.First);
         });
         string? secondary = null;
-        foreach ((string name, _) in byEarliest)
+        foreach ((string name, _) in secondaryRanked)
         {
             if (name != primary)
             {
@@ -110,8 +110,8 @@ internal static class CreatureAttacks
         }
         // On even counts this takes the lower middle: 4 others give index 1, and 3 others also
         // give index 1.
-        string? establishing = others.Count > 0 ? others[(others.Count - 1) / 2] : null;
-        return (primary, secondary, establishing);
+        string? block = others.Count > 0 ? others[(others.Count - 1) / 2] : null;
+        return (primary, secondary, block);
     }
 
     // Defaults first, then the random picks, then the unarmed weapon.
@@ -196,7 +196,7 @@ internal static class CreatureAttacks
         candidates.Add((trigger, new Candidate
         {
             Secondary = secondary,
-            Alerts = attack.m_attackType is Attack.AttackType.Projectile or Attack.AttackType.TriggerProjectile,
+            Projectile = attack.m_attackType is Attack.AttackType.Projectile or Attack.AttackType.TriggerProjectile,
             Interval = data.m_shared.m_aiAttackInterval,
             First = order++,
         }));

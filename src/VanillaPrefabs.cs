@@ -65,9 +65,9 @@ internal static class VanillaPrefabs
                 // "X @ path in bundle: Assets/a/Boar.prefab" gives "Boar": text after the last '/'
                 // past the token, minus ".prefab"; with no such slash the name starts right after
                 // the token.
-                int t = line.IndexOf(PathToken, StringComparison.Ordinal);
-                if (t < 0) continue;
-                int start = t + PathToken.Length;
+                int tokenAt = line.IndexOf(PathToken, StringComparison.Ordinal);
+                if (tokenAt < 0) continue;
+                int start = tokenAt + PathToken.Length;
                 if (!line.EndsWith(PrefabExtension, StringComparison.OrdinalIgnoreCase)) continue;
                 int end  = line.Length - PrefabExtension.Length;
                 int slash = line.LastIndexOf('/');
